@@ -1,0 +1,126 @@
+using System;
+using System.Collections.ObjectModel;
+using AlgoApi;
+using AlgoFoundation;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using ViperExceptions;
+
+namespace AlgoWinW25.W25Q512Xx;
+
+[Serializable]
+public class AlgoW25Q512XxErase : IRun
+{
+    private AlgoFpgaApiv04 _api;
+
+    private AlgoW25Q512XxAlgorithmSettings _parms;
+
+    private bool _enabled = true;
+
+    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+
+    public bool Optional => false;
+
+    public bool Enabled
+    {
+        get
+        {
+            return _enabled;
+        }
+        set
+        {
+            _enabled = value;
+        }
+    }
+
+    public string Name => "Winbond Erase Operation";
+
+    public bool ModifiesDevice => true;
+
+    public bool RunSerial => false;
+
+    public AlgoW25Q512XxErase(AlgoFpgaApiv04 api, AlgoW25Q512XxAlgorithmSettings parms)
+    {
+        _api = api;
+        _parms = parms;
+    }
+
+    /// <summary>
+    /// Erases the main flash in 64KB blocks, then each security register whose lock bit reads as
+    /// clear.
+    /// </summary>
+    public void Run()
+    {
+        uint blockEraseNumberOfDwords = 32u;
+        SQspiCommandParameters blockEraseCommand = new SQspiCommandParameters("Block Erase Command - 64K", 220u, 1u, 1u, 1u, 4u, 0u, 0u, 5u, 6u, 4294967294u, 0u, uint.MaxValue);
+        // NumUserPages / 256 counts 64KB blocks; the loop advances 32 blocks per call, so 131072
+        // pages give 512 blocks in 16 calls.
+        for (uint i = 0u; i < _parms.NumUserPages / 256; i += blockEraseNumberOfDwords)
+        {
+            // Byte offset of the first block in the batch: i = 32 gives 0x200000.
+            uint blockEraseRamOffset = i * 65536;
+            _api.EraseDevice(blockEraseCommand, blockEraseNumberOfDwords, 65536u, blockEraseRamOffset, 65536u);
+            // Each batch must finish within 20 seconds before the next starts; a failure stops
+            // with the address of that batch.
+            spiApiResponse statusRegisterResponse = ((AlgoApi.AlgoFpgaApi)_api).EndVerifyData(20000u);
+            if (statusRegisterResponse.Fail)
+            {
+                throw new ViperException(ErrorCodes.VerifyDataFailed, $" {statusRegisterResponse.ResponseString} at address 0x{blockEraseRamOffset:X} ");
+            }
+        }
+        if (_parms.SecurityRegisterEnabled)
+        {
+            SQspiCommandParameters blockEraseSecureCommand = new SQspiCommandParameters("Erase Security Register", 68u, 1u, 1u, 1u, 3u, 0u, 0u, 5u, 6u, 4294967294u, 0u, uint.MaxValue);
+            apiResponseDetails apiResponseDetails = ((AlgoApi.AlgoFpgaApi)_api).ReadSpecialData(53, 1u, 10u, 0);
+            // Bits 3, 4 and 5 of the read byte are tested for registers 1 to 3; a set bit skips
+            // the erase.
+            byte mask = 0x8;
+            for (uint j = 1u; j < 4; j++)
+            {
+                if ((apiResponseDetails.ResponseData[0] & mask) == 0)
+                {
+                    uint securityRegisterBlockCount = 1u;
+                    // Register j is erased at j * 4096, so 0x1000, 0x2000 and 0x3000.
+                    uint securityRegisterAddress = j * 4096;
+                    _api.EraseDevice(blockEraseSecureCommand, securityRegisterBlockCount, 4096u, securityRegisterAddress, 4096u);
+                    spiApiResponse statusRegisterResponse2 = ((AlgoApi.AlgoFpgaApi)_api).EndVerifyData(20000u);
+                    if (statusRegisterResponse2.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.VerifyDataFailed, $" {statusRegisterResponse2.ResponseString} at address 0x{securityRegisterAddress:X} ");
+                    }
+                }
+                mask <<= 1;
+            }
+        }
+    }
+
+    public bool Validate(Collection<DriverValidationError> errors)
+    {
+        return false;
+    }
+
+    public virtual bool Test(Collection<DriverValidationError> errors)
+    {
+        return false;
+    }
+
+    public byte[] GetData(byte[] dat)
+    {
+        return null;
+    }
+
+    public byte[] PutData(byte[] dat)
+    {
+        return null;
+    }
+
+    public string Get(string msg)
+    {
+        return null;
+    }
+
+    public string Put(string cmd)
+    {
+        return null;
+    }
+}
