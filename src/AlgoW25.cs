@@ -148,8 +148,8 @@ namespace AlgoWinW25
       PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
 
       // Add pre-operations
-      PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));  //check if the part is the correct part.
-      PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+      PreRegionOperations.Add(new AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));  //check if the part is the correct part.
+      PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
 
       // Add post-operations
       PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters, ResetDefaultValue));
@@ -190,8 +190,8 @@ namespace AlgoWinW25
       int myJobProcessEnum = Convert.ToInt32(JobProcessEnum);
       if (type == ExecutionFlowType.TypeProgramming)
       {
-        // JobProcessEnum 0 selects Programming. Any other value selects ErasureProgramming.
-        Parameters.JobOperation = (myJobProcessEnum == 0) ? JobOperation.Programming : JobOperation.ErasureProgramming;
+        // JobProcessEnum 0 selects Program. Any other value selects Verify.
+        Parameters.JobOperation = (myJobProcessEnum == 0) ? JobOperation.Program : JobOperation.Verify;
 
         if (PreRegionOperations[0].Enabled)
         {
@@ -208,7 +208,7 @@ namespace AlgoWinW25
         if (myJobBceProcessEnum == 4) //  JobProcessSequence: Blank Check, Erase, Blank Check
         {
           System.Console.WriteLine("     ****** Add SMART ERASE - BLANK CHECK - Operation to the Queue: {0}",
-                                   ((MemoryRegionV3)Flash).BlankCheckOperation[0].Name);
+                                   ((MemoryRegionV3)FlashCrc32).BlankCheckOperation[0].Name);
           q.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, new[] { 0 }));
         }
 
@@ -221,7 +221,7 @@ namespace AlgoWinW25
         if (myJobBceProcessEnum == 4 || myJobBceProcessEnum == 3 || myJobBceProcessEnum == 2)
         {
           System.Console.WriteLine("     ****** Add BLANK CHECK Operation to the Queue: {0} ",
-                                   ((MemoryRegionV3)Flash).BlankCheckOperation[0].Name);
+                                   ((MemoryRegionV3)FlashCrc32).BlankCheckOperation[0].Name);
           q.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { 0 }));
         }
 
@@ -250,7 +250,7 @@ namespace AlgoWinW25
       }
       else if (type == ExecutionFlowType.TypeRead)
       {
-        Parameters.JobOperation = JobOperation.Reading;
+        Parameters.JobOperation = JobOperation.Read;
 
         System.Console.WriteLine("  READ Operation: Add Operation to the Queue: {0} ", PreRegionOperations[0].Name);
         // On read the ID check is always queued, even if it is disabled.
@@ -324,10 +324,27 @@ namespace AlgoWinW25
     public bool SecurityRegisterEnabled;
     public bool CheckFactoryQeBit;
     public bool CheckFactoryAdpBit;
+    public bool W25CheckFactorySfdpBit;
+    public long OtpPageSize;
+    public int StatusRegisterCount;
+    public byte[] StatusRegisterBeforeProgramming = new byte[3];
+    public byte[] StatusRegisterAfterProgramming = new byte[3];
+    public byte[] UniqueId = new byte[8];
+    public long ProgrammedBytes;
+    public string Failures = "None";
 
     public AlgoW25AlgorithmSettings(AlgoW25 classRef)
     {
       this.Ref = classRef;
+    }
+
+    /// <summary>
+    /// Job process values as AlgoW25QxxFx names them.
+    /// </summary>
+    public enum Operation
+    {
+      Program = 0,
+      BlankCheck = 1
     }
   }
 }

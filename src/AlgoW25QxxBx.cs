@@ -9,7 +9,7 @@ using AlgoBase;
 using AlgoEvroliaBase;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -148,8 +148,8 @@ namespace AlgoWinW25
             // ConstructOperationQueue picks these by index: 0 id check, 1 unique id, 2 security
             // protection check, 3 clear status, 4 read status. Inserting or reordering entries
             // changes which step runs.
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoW25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
             // OR-ing 0x02 into the second status byte sets bit S9, which the footnote names Quad
             // Enable. With zeroed defaults this writes 0x00, 0x02. This is needed for the quad
@@ -210,17 +210,17 @@ namespace AlgoWinW25
         {
             Queue<DriverOperation> operationQueue = new Queue<DriverOperation>();
             int jobProcessControlValue = Convert.ToInt32(this.JobProcessEnum);
-            if (type == ExecutionFlowType.Execute)
+            if (type == ExecutionFlowType.TypeProgramming)
             {
                 // Ignore the user selected combo box value and set the correct
                 // job operation from the operation.
                 if (jobProcessControlValue == (int)(AlgorithmControlList.ProgramVerify))
                 {
-                    Parameters.JobOperation = JobOperation.Erase;
+                    Parameters.JobOperation = JobOperation.Program;
                 }
                 else
                 {
-                    Parameters.JobOperation = JobOperation.VerifyBlank;
+                    Parameters.JobOperation = JobOperation.Verify;
                 }
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[0]));  // IdCheckOperation
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[1]));  // ReadUniqueId
@@ -228,12 +228,12 @@ namespace AlgoWinW25
                 // 3.
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[4]));  // AlgoW25ReadStatusRegister, Secreg2
 
-                if (Parameters.JobOperation == JobOperation.Erase)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     if (SecurityRegisterEnabled)
                     {
                         // The security-register protection check runs only when the registers
-                        // exist and the job erases.
+                        // exist and the job programs.
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[2]));  // AlgoW25CheckSecurityRegisterProtection
                     }
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[3]));  // AlgoW25ClearStatusRegister
@@ -242,9 +242,9 @@ namespace AlgoWinW25
                 int jobBceProcessControlValue = Convert.ToInt32(this.JobBceProcessEnum);
                 if ((JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.BlankCheckEraseProgramVerify)
                 {
-                    // Random fill happens only in the full blank-check/erase/program/verify
-                    // sequence, and it comes before the erase.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RandomFill, null, enabledRegions));
+                    // The smart erase blank check happens only in the full
+                    // blank-check/erase/program/verify sequence, and it comes before the erase.
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
                 }
                 if ((JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.BlankCheckEraseProgramVerify ||
                         (JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.EraseProgram ||
@@ -256,36 +256,36 @@ namespace AlgoWinW25
                         (JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.EraseProgram ||
                           (JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.ProgramVerify)
                 {
-                    // Program is enqueued even when enabledRegions is null or empty. Only verify
-                    // and blank below are skipped in that case.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                    // Blank check is enqueued even when enabledRegions is null or empty. Only
+                    // program and verify below are skipped in that case.
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                // With no enabled region, verify and blank are left out entirely.
+                // With no enabled region, program and verify are left out entirely.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     switch ((AlgorithmControlList)jobProcessControlValue)
                     {
                         case AlgorithmControlList.ProgramVerify:
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            // After program, a verify step follows for the same regions.
                             operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
-                            // After verify, a blank step follows for the same regions.
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Blank, null, enabledRegions));
                             break;
                         case AlgorithmControlList.Verify:
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Blank, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.PostUserDataSecurityRegister)
+            else if (type == ExecutionFlowType.TypeRead)
             {
-                // The security-register flow needs at least one enabled region. Otherwise it
+                // The read flow needs at least one enabled region. Otherwise it
                 // throws InvalidConfiguration before the queue is returned.
-                Parameters.JobOperation = JobOperation.None;
+                Parameters.JobOperation = JobOperation.Read;
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[0]));  // IdCheckOperation
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[4]));  // Secreg2
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramSecurityRegister, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -296,9 +296,9 @@ namespace AlgoWinW25
 
             foreach (var pro in PostRegionOperations)
             {
-                // In the security-register flow, post-region operations run whether or not they
+                // In the read flow, post-region operations run whether or not they
                 // are enabled.
-                if (pro.Enabled || type == ExecutionFlowType.PostUserDataSecurityRegister)
+                if (pro.Enabled || type == ExecutionFlowType.TypeRead)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, pro));
                 }

@@ -9,7 +9,7 @@ using AlgoBase;
 using AlgoEvroliaBase;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -133,8 +133,8 @@ namespace AlgoWinW25
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
             // Only four pre-region operations are added: 0 id, 1 unique id, 2 protection check, 3
             // clear status. Index 4 does not exist here.
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoW25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
             // The third argument is 0x02 here. The 0x02 OR into the second byte sets S9 Quad
             // Enable, writing 0x00, 0x02 with zeroed defaults.
@@ -168,22 +168,22 @@ namespace AlgoWinW25
         {
             Queue<DriverOperation> operationQueue = new Queue<DriverOperation>();
             int jobProcessControlValue = Convert.ToInt32(this.JobProcessEnum);
-            if (type == ExecutionFlowType.Execute)
+            if (type == ExecutionFlowType.TypeProgramming)
             {
                 // Ignore the user selected combo box value and set the correct
                 // job operation from the operation.
                 if (jobProcessControlValue == (int)(AlgorithmControlList.ProgramVerify))
                 {
-                    Parameters.JobOperation = JobOperation.Erase;
+                    Parameters.JobOperation = JobOperation.Program;
                 }
                 else
                 {
-                    Parameters.JobOperation = JobOperation.VerifyBlank;
+                    Parameters.JobOperation = JobOperation.Verify;
                 }
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[0]));  // IdCheckOperation
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[1]));  // ReadUniqueId
 
-                if (Parameters.JobOperation == JobOperation.Erase)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // The protection check runs unconditionally here, because
                     // SecurityRegisterEnabled is set true in the constructor.
@@ -194,9 +194,9 @@ namespace AlgoWinW25
                 int jobBceProcessControlValue = Convert.ToInt32(this.JobBceProcessEnum);
                 if ((JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.BlankCheckEraseProgramVerify)
                 {
-                    // Random fill is only part of the full blank-check/erase/program/verify
-                    // sequence.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RandomFill, null, enabledRegions));
+                    // The smart erase blank check is only part of the full
+                    // blank-check/erase/program/verify sequence.
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
                 }
                 if ((JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.BlankCheckEraseProgramVerify ||
                         (JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.EraseProgram ||
@@ -208,35 +208,35 @@ namespace AlgoWinW25
                         (JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.EraseProgram ||
                           (JobBceProcessControlList)jobBceProcessControlValue == JobBceProcessControlList.ProgramVerify)
                 {
-                    // Program is enqueued regardless of enabledRegions. Only verify and blank
-                    // depend on it.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                    // Blank check is enqueued regardless of enabledRegions. Only program and
+                    // verify depend on it.
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     switch ((AlgorithmControlList)jobProcessControlValue)
                     {
                         case AlgorithmControlList.ProgramVerify:
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            // A verify step follows program for the same regions.
                             operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
-                            // A blank step follows verify for the same regions.
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Blank, null, enabledRegions));
                             break;
                         case AlgorithmControlList.Verify:
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Blank, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.PostUserDataSecurityRegister)
+            else if (type == ExecutionFlowType.TypeRead)
             {
-                // No status read precedes programming the security registers in this flow.
-                Parameters.JobOperation = JobOperation.None;
+                // No status read precedes reading the regions in this flow.
+                Parameters.JobOperation = JobOperation.Read;
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, PreRegionOperations[0]));  // IdCheckOperation
                 // An empty or null region list throws InvalidConfiguration, so no partial queue is
                 // returned.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramSecurityRegister, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -247,8 +247,8 @@ namespace AlgoWinW25
 
             foreach (var pro in PostRegionOperations)
             {
-                // In the security-register flow, post-region operations run even when disabled.
-                if (pro.Enabled || type == ExecutionFlowType.PostUserDataSecurityRegister)
+                // In the read flow, post-region operations run even when disabled.
+                if (pro.Enabled || type == ExecutionFlowType.TypeRead)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, pro));
                 }

@@ -4,9 +4,8 @@ using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
 using AlgoEvroliaBase.StdOperations;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using Newtonsoft.Json;
 using ViperExceptions;
 using System.Linq;
@@ -166,10 +165,10 @@ namespace AlgoWinW25
 
             // ConstructOperationQueue picks these by index 0 to 3, so this insertion order must
             // stay as it is.
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
             // ReadUniqueId fills Parameters.UniqueId, which CollectDeviceInfo serializes
             // afterwards.
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoW25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
             // Status register 2 is written with bit 1 forced on (0x02 | 0x02 = 0x02 here), so the
             // clear step leaves Quad Enable set even if the default array is changed to omit it.
@@ -196,9 +195,9 @@ namespace AlgoWinW25
             Queue<DriverOperation> operationQueue = new Queue<DriverOperation>();
             int value = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.Programming)
+            if (type == ExecutionFlowType.TypeProgramming)
             {
-                Parameters.JobOperation = ((value == (int)AlgoW25AlgorithmSettings.Operation.Program) ? JobOperation.Program : JobOperation.ProgramBlankCheck);
+                Parameters.JobOperation = ((value == (int)AlgoW25AlgorithmSettings.Operation.Program) ? JobOperation.Program : JobOperation.Verify);
                 // The queue always opens with the ID check and unique ID read, so a job whose part
                 // answers with the wrong ID never reaches security register checks, erase or
                 // programming.
@@ -207,8 +206,8 @@ namespace AlgoWinW25
                 
 
                 // Security register protection check and status register clear run only for a
-                // plain Program job; a program-with-blank-check job skips both and leaves the
-                // status registers as found.
+                // Program job; a Verify job skips both and leaves the status registers as
+                // found.
                 if(Parameters.JobOperation == JobOperation.Program)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[2], null));  // Check Security Register Protection 
@@ -217,11 +216,11 @@ namespace AlgoWinW25
 
                 int valueBceJobOption = Convert.ToInt32(JobBceProcessEnum);
 
-                // Only ProgramEraseSR enables the regions before the erase; EraseSR and EraseOnly
-                // erase without this earlier enable step.
+                // Only ProgramEraseSR blank-checks the regions before the erase (smart erase);
+                // EraseSR and EraseOnly erase without this earlier check.
                 if (valueBceJobOption == (int)W25BceProcessEnum.ProgramEraseSR)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EnableRegions, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
                 }
 
                 if (valueBceJobOption == (int)W25BceProcessEnum.ProgramEraseSR || valueBceJobOption == (int)W25BceProcessEnum.EraseSR || valueBceJobOption == (int)W25BceProcessEnum.EraseOnly)
@@ -229,12 +228,11 @@ namespace AlgoWinW25
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));    // Erase
                 }
 
-                // EnableRegionsReversed is queued for every option except EraseOnly, so an
-                // erase-only job erases without re-enabling regions for a later program or verify
-                // step.
+                // The blank check is queued for every option except EraseOnly, so an erase-only
+                // job erases without checking the regions afterwards.
                 if (valueBceJobOption == (int)W25BceProcessEnum.ProgramEraseSR || valueBceJobOption == (int)W25BceProcessEnum.EraseSR || valueBceJobOption == (int)W25BceProcessEnum.ProgramOnly)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EnableRegionsReversed, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // With no enabled regions the programming flow still runs ID, erase and
@@ -243,15 +241,14 @@ namespace AlgoWinW25
                 {
                     switch (value)
                     {
-                        // Program writes only regions that did not already match and then verifies
-                        // them; BlankCheck only verifies, which relies on the region comparing
-                        // against the blank state.
+                        // Program writes the regions and then verifies them; BlankCheck (job
+                        // process 1) only verifies them.
                         case (int)AlgoW25AlgorithmSettings.Operation.Program:
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramIfRegionFailed, null, enabledRegions));
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyIfRegionFailed, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case (int)AlgoW25AlgorithmSettings.Operation.BlankCheck:
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyIfRegionFailed, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         default:
                             // do nothing
@@ -259,12 +256,12 @@ namespace AlgoWinW25
                     }
                 }
             }
-            else if (type == ExecutionFlowType.VoltageMeasureDVdd)
+            else if (type == ExecutionFlowType.TypeRead)
             {
-                Parameters.JobOperation = JobOperation.None;
+                Parameters.JobOperation = JobOperation.Read;
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));  // Check Id
 
-                // The voltage measurement flow has no meaningful work without a region, so it
+                // The read flow has no meaningful work without a region, so it
                 // fails here instead of returning a queue that only checks the ID.
                 if (enabledRegions == null || enabledRegions.Length == 0)
                 {
@@ -272,15 +269,15 @@ namespace AlgoWinW25
                 }
                 else
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperationOverRegions, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
             }
 
             foreach (var opera in PostRegionOperations)
             {
-                // In the voltage measurement flow every post-region operation is queued even if
+                // In the read flow every post-region operation is queued even if
                 // disabled, so the status register step always runs there.
-                if (opera.Enabled || type == ExecutionFlowType.VoltageMeasureDVdd) operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, opera, null));
+                if (opera.Enabled || type == ExecutionFlowType.TypeRead) operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, opera, null));
             }
 
             return operationQueue;

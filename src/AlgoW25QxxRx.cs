@@ -5,17 +5,15 @@ using System.Collections.ObjectModel;
 using System.Xml;
 using Newtonsoft.Json;
 using ViperExceptions;
-using AlbeRo.Logger;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverBase;
-using AlbeRo.Viper.DriverInterface;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoApi;
 using AlgoEvroliaBase;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
 using AlgoW25;
 using AlgoWinW25.W25QxxRx;
-using StdMemRegion = AlgoEvroliaBase.StdMemRegion;
 
 namespace AlgoWinW25
 { 
@@ -218,7 +216,7 @@ namespace AlgoWinW25
 			PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
 
 			// INIT
-			PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
+			PreRegionOperations.Add(new AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
 
 			// READ FLASH UNIQUE ID
 			PreRegionOperations.Add(new AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
@@ -299,11 +297,11 @@ namespace AlgoWinW25
 			// Reordering Init changes what runs.
 			int jobP = Convert.ToInt32(JobProcessEnum);
 			int bceP = Convert.ToInt32(JobBceProcessEnum);
-			if (type == ExecutionFlowType.ExecuteTest)
+			if (type == ExecutionFlowType.TypeProgramming)
 			{
-				// jobP 0 selects ReadVerify. Any other value selects ReadVerifyOnly, which skips
+				// jobP 0 selects Program. Any other value selects Verify, which skips
 				// the protection check, the status clear and the flex block clearing.
-				Parameters.JobOperation = (jobP == 0) ? JobOperation.ReadVerify : JobOperation.ReadVerifyOnly;
+				Parameters.JobOperation = (jobP == 0) ? JobOperation.Program : JobOperation.Verify;
 				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[0]));
 				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[1]));
 				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[4]));
@@ -313,7 +311,7 @@ namespace AlgoWinW25
 				{
 					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[6]));
 				}
-				if (Parameters.JobOperation == JobOperation.ReadVerify)
+				if (Parameters.JobOperation == JobOperation.Program)
 				{
 					if (NumUserPages >= 32768)
 					{
@@ -322,11 +320,11 @@ namespace AlgoWinW25
 					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[2]));
 					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[3]));
 				}
-				// bceP 4 runs blank check, erase and program. bceP 3 runs erase and program. bceP
-				// 1 runs erase only. bceP 2 runs program only.
+				// bceP 4 runs smart erase blank check, erase and blank check. bceP 3 runs erase and
+				// blank check. bceP 1 runs erase only. bceP 2 runs blank check only.
 				if (bceP == 4) // Blank Check Erase
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+					dQ.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
 				}
 				if (bceP == 4 || bceP == 3 || bceP == 1)
 				{
@@ -334,49 +332,49 @@ namespace AlgoWinW25
 				}
 				if (bceP == 4 || bceP == 3 || bceP == 2)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.ProgramVerify, null, enabledRegions));
+					dQ.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 				}
-				// Read and verify are queued only when at least one region is enabled. jobP 0
-				// reads then verifies, jobP 1 only verifies, and other values add neither.
+				// Program and verify are queued only when at least one region is enabled. jobP 0
+				// programs then verifies, jobP 1 only verifies, and other values add neither.
 				if (enabledRegions != null && enabledRegions.Length > 0)
 				{
 					switch (jobP)
 					{
 						case 0:
-							dQ.Enqueue(new DriverOperation(DriverOperationType.ReadRegion, null, enabledRegions));
-							dQ.Enqueue(new DriverOperation(DriverOperationType.VerifyRegion, null, enabledRegions));
+							dQ.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+							dQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 							break;
 						case 1:
-							dQ.Enqueue(new DriverOperation(DriverOperationType.VerifyRegion, null, enabledRegions));
+							dQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 							break;
 					}
 				}
 			}
-			if (type == ExecutionFlowType.ReadOnly)
+			if (type == ExecutionFlowType.TypeRead)
 			{
-				Parameters.JobOperation = JobOperation.ReadProgram;
+				Parameters.JobOperation = JobOperation.Read;
 				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[0]));
 				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[1]));
 				if (NumUserPages >= 32768)
 				{
 					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[6]));
 				}
-				// A read-only flow with no enabled region has nothing to read, so it fails instead
+				// A read flow with no enabled region has nothing to read, so it fails instead
 				// of returning a queue with no region step.
 				if (enabledRegions != null && enabledRegions.Length > 0)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.ReadRegion, null, enabledRegions));
+					dQ.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
 				}
 				else
                 {
 					throw new ViperException(ErrorCodes.InternalError, "ConstructOperationQueue has been called without a region enabled.");
 				}
 			}
-			// In a read-only flow the post-region status register operation runs even when
+			// In a read flow the post-region status register operation runs even when
 			// disabled. For other flows it runs only when enabled.
 			foreach (var run in PostRegionOperations)
 			{
-				if (run.Enabled || type == ExecutionFlowType.ReadOnly)
+				if (run.Enabled || type == ExecutionFlowType.TypeRead)
 				{
 					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, run));
 				}
@@ -404,7 +402,7 @@ namespace AlgoWinW25
 	[Serializable]
 	public class AlgoW25QxxRx_Erase : IRun
 	{
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 		//======================================================================
 		// IOperation

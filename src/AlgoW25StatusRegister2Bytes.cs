@@ -4,8 +4,6 @@ using System.Xml.Serialization;
 
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.LumenX;
-using DataIO.LumenX.Hardware.Main;
 using AlgoApi;
 using DataIO.Logger;
 
@@ -142,8 +140,8 @@ namespace AlgoWinW25
                     VerifyStatusRegister();
                     break;
 
-                case JobOperation.Inspect:   //*******  Read and Display  ********      //
-                    // Inspect reads each register once and copies the unmasked byte into both the
+                case JobOperation.Read:   //*******  Read and Display  ********      //
+                    // Read reads each register once and copies the unmasked byte into both the
                     // configurable property and the settings. Unlike Verify, it compares nothing
                     // and throws no verify failure.
                     apiResponseDetails apiResponse = _api.ReadSpecialData(0x05, 0x01, 0x0A);

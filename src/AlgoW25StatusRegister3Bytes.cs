@@ -4,8 +4,6 @@ using System.Xml.Serialization;
 
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.LumenX;
-using DataIO.LumenX.Hardware.Main;
 using AlgoApi;
 using DataIO.Logger;
 
@@ -142,9 +140,9 @@ namespace AlgoWinW25
                     VerifyStatusRegister();
                     break;
 
-                case JobOperation.Inspect:   //*******  Read and Display  ********      //
-                    // Inspect stores raw, unmasked bytes, whereas Verify stores masked ones. The
-                    // values saved after Inspect can therefore hold bits outside the mask.
+                case JobOperation.Read:   //*******  Read and Display  ********      //
+                    // Read stores raw, unmasked bytes, whereas Verify stores masked ones. The
+                    // values saved after Read can therefore hold bits outside the mask.
                     cmd = new SQspiCommandParameters("Read Status Register 1", 0x05, 0x1, 0x0, 0x1, 0x0, 0x0, 0x0, 0x0);
                     // The read requests one byte and only readData[0] is used.
                     _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] readData);

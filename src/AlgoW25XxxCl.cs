@@ -110,8 +110,8 @@ namespace AlgoWinW25
             #endregion
             PowerUp = new AlgoEvroliaBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);
             PowerDown = new AlgoEvroliaBase.StdOperations.PowerDownOperation(FpgaApiV04, Parameters);
-            PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.ReadUniqueId(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.ClearStatusRegister(FpgaApiV04, Parameters, 0x00));
             PostRegionOperations.Add(new AlgoEvroliaBase.StdOperations.StatusRegister(FpgaApiV04, Parameters, 0x00));
             EraseOperation = new AlgoW25Erase(FpgaApiV04, Parameters);
@@ -132,19 +132,19 @@ namespace AlgoWinW25
 
             int jobProcessEnumAsInt = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.Encrypt)
+            if (type == ExecutionFlowType.TypeProgramming)
             {
-                // Job process 0 maps to ProgramAndVerify and every other value to
-                // ProgramVerifyReadout; the check below depends on that mapping.
-                Parameters.JobOperation = jobProcessEnumAsInt == 0 ? JobOperation.ProgramAndVerify : JobOperation.ProgramVerifyReadout;
+                // Job process 0 maps to Program and every other value to Verify; the check
+                // below depends on that mapping.
+                Parameters.JobOperation = jobProcessEnumAsInt == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegionOps, PreRegionOperations[0], null));
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegionOps, PreRegionOperations[1], null));
 
-                // The status register clear only runs for ProgramAndVerify. The
+                // The status register clear only runs for Program. The
                 // PreRegionOperations indexes follow the order in Init: 0 is the ID check, 1 the
                 // unique ID read, 2 the status register clear.
-                if (Parameters.JobOperation == JobOperation.ProgramAndVerify)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegionOps, PreRegionOperations[2], null));
                 }
@@ -152,7 +152,7 @@ namespace AlgoWinW25
                 int jobBceProcessEnumAsInt = Convert.ToInt32(JobBceProcessEnum);
                 if (jobBceProcessEnumAsInt == 4)  // BWV 
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.DownloadData, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
                 }
 
                 // if BCE = Blank & PGM or Blank & Verify
@@ -163,43 +163,43 @@ namespace AlgoWinW25
                 // if BCE =  PGM or Verify or Blank & PGM or Blank & Verify
                 if (jobBceProcessEnumAsInt == 4 || jobBceProcessEnumAsInt == 3 || jobBceProcessEnumAsInt == 2)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.UploadBuffer, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
-                // With no enabled regions, an encrypt job still runs its pre-region, erase and
-                // upload steps but never programs or verifies.
+                // With no enabled regions, a programming job still runs its pre-region, erase and
+                // blank check steps but never programs or verifies.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     switch (jobProcessEnumAsInt)
                     {
-                        case 0: // Program Verify Readout
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramRegions, null, enabledRegions));
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegions, null, enabledRegions));
+                        case 0: // Program Verify
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case 1: // Verify Only
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegions, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.Readout)
+            else if (type == ExecutionFlowType.TypeRead)
             {
-                Parameters.JobOperation = JobOperation.ReadOnly;
+                Parameters.JobOperation = JobOperation.Read;
 
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegionOps, PreRegionOperations[0], null));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.ReadoutRegions, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                     throw new ViperException(ErrorCodes.RequestedOperationInvalidOrNotSupported, "ConstructOperationQueue has been called without a region enabled.");
             }
             foreach (var operation in PostRegionOperations)
             {
-                // Post-region operations queue when enabled, and always on readout, so a readout
+                // Post-region operations queue when enabled, and always on read, so a read
                 // reports the status register even if the user disabled it.
-                if (operation.Enabled || type == ExecutionFlowType.Readout)
+                if (operation.Enabled || type == ExecutionFlowType.TypeRead)
                 {
                     // These are queued as PreRegionOps even though they run after the regions.
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreRegionOps, operation, null));

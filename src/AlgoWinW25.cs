@@ -8,7 +8,6 @@ using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 
 using ViperExceptions;
-using static AlgoBase.AlgoGlobalObjects;
 
 namespace AlgoWinW25
 {

@@ -6,7 +6,7 @@ using AlgoApi;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoEvroliaBase.StdOperations;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
 
@@ -220,7 +220,7 @@ namespace AlgoWinW25.W25Q512Xx
             // ConstructOperationQueue uses these by index: 0 ID check, 1 device setup, 2 unique
             // ID, 3 security register protection, 4 status register clear. Reordering breaks the
             // queue.
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoW25Q512XxDeviceSetup(FpgaApiV04));
             PreRegionOperations.Add(new AlgoW25Q512XxReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoW25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
@@ -274,8 +274,8 @@ namespace AlgoWinW25.W25Q512Xx
             qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
             qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
 
-            // see all implementations, except for erase-only
-            if (type == ExecutionFlowType.DisplayInfo)
+            // see all implementations, except for read
+            if (type == ExecutionFlowType.TypeProgramming)
             {
                 qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2]));
                 // Set before the post-region operations run, which can read the job type from
@@ -288,14 +288,14 @@ namespace AlgoWinW25.W25Q512Xx
                     qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3]));
                     qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4]));
                 }
-                // 1 blank check, 2 erase, 3 both, 4 prep plus both; any other value skips blank
-                // check and erase.
+                // 1 erase, 2 blank check, 3 both, 4 smart erase blank check plus both; any other
+                // value skips blank check and erase.
                 int operationBce = Convert.ToInt32(JobBceProcessEnum);
                 
                 // see erase
                 if (operationBce == 4)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.PrepForOperation, null, enabledRegions));
+                    qe.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
                 }
                 
                 // see blank-check, erase and blank/erase
@@ -307,7 +307,7 @@ namespace AlgoWinW25.W25Q512Xx
                 // see erase, program
                 if (operationBce == 4 || operationBce == 3 || operationBce == 2)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.EraseRegions, null, enabledRegions));
+                    qe.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // With no regions the job ends after blank check and erase, and no exception is
@@ -330,14 +330,14 @@ namespace AlgoWinW25.W25Q512Xx
                         }
                     }
             }
-            else if (type == ExecutionFlowType.Erase)
+            else if (type == ExecutionFlowType.TypeRead)
             {
                 Parameters.JobOperation = 0;
                 // Queues the ID check a second time, after the one already queued at the start.
                 qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.Erase, null, enabledRegions));
+                    qe.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -348,8 +348,8 @@ namespace AlgoWinW25.W25Q512Xx
 
             foreach (var regionOperation in PostRegionOperations)
             {
-                // Post-region operations always run for erase-only jobs, even when disabled.
-                if (regionOperation.Enabled || type == ExecutionFlowType.Erase)
+                // Post-region operations always run for read jobs, even when disabled.
+                if (regionOperation.Enabled || type == ExecutionFlowType.TypeRead)
                     qe.Enqueue(new DriverOperation(DriverOperationType.Run, regionOperation));
             }
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoWinW25.W25Q512Xx;
@@ -17,7 +17,7 @@ public class AlgoW25Q512XxErase : IRun
 
     private bool _enabled = true;
 
-    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
     public bool Optional => false;
 

@@ -66,7 +66,7 @@ namespace AlgoWinW25.W25Q512Xx
             // Job operations not listed here leave the device and the properties unchanged.
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramVerify:
+                case JobOperation.Program:
                     Logger.Info("   DUT{0} - Programming and Verify - Device Register ", _parms.DutId);
                     // Step 02: Write Status Register
                     var sqspiCommand = new SQspiCommandParameters("Write Status Register1", 0x01, 1, 1, 1, 1, 0, 0, 5, 6, 0xFFFF_FFFC, 0, uint.MaxValue);
@@ -91,7 +91,7 @@ namespace AlgoWinW25.W25Q512Xx
                         VerifyStatusRegister();
                     }
                     break;
-                case JobOperation.VerifyOnly:
+                case JobOperation.Verify:
                     // Read back device register and verify
                     if (_parms.NumberOfDies > 1)
                     {

@@ -4,17 +4,10 @@ using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoBase;
 using ViperExceptions;
-using DataIO.Viper.DriverInterface.Csm;
 using AlgoEvroliaBase;
 using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.EvroliaDrivers;
 using AlgoFoundation;
-using Algo.Drivers;
-using static AlgoFoundation.AlgoAccessHistory;
-using static AlgoFoundation.AlgoCrypto;
-using static AlgoFoundation.AlgoCryptoSignature;
-using static AlgoFoundation.AlgoEcc;
 using AlgoWinW25.W25QxxRx;
 
 namespace AlgoWinW25.W25QxxPW
@@ -26,7 +19,7 @@ namespace AlgoWinW25.W25QxxPW
             Name = "Winbond W25 SPI support";
             DriverFeature = "Flash and 3 * 256Bytes Security Register, Status Register 1, 2, and 3";
             Keywords = "Serial NOR Flash";
-            ReleaseStatus = Driver.DriverReleaseStatus.InDevelopment;
+            ReleaseStatus = DriverReleaseStatus.InDevelopment;
             AlgoTypeVersion = 1;
             Version = 0;
             AlgoFlavor = 0;
@@ -206,13 +199,13 @@ namespace AlgoWinW25.W25QxxPW
             this.PowerUp = new AlgoEvroliaBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);
             this.PowerDown = new AlgoEvroliaBase.StdOperations.PowerDownOperation(FpgaApiV04, Parameters);
 
-            this.PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.IdCheckOperation(FpgaApiV04, Parameters));
+            this.PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.AlgoW25R064XxIdCheckOperation(FpgaApiV04, Parameters));
             this.PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));
             this.PreRegionOperations.Add(new AlgoW25CheckSecurityRegisterProtection(FpgaApiV04, Parameters));
             // The status register is rewritten from the defaults, with bit 0x02 of the second byte
             // forced on. With the default 0x06 the bit is already set, so the written bytes are
             // 0x00, 0x06, 0x40.
-            this.PreRegionOperations.Add(new AlgoW25ClearStatusRegister(FpgaApiV04, Parameters, Parameters.StatusRegisterCount, Parameters.W25StatusRegisterDefault[0], (byte)(Parameters.W25StatusRegisterDefault[1] | 0x02), Parameters.W25StatusRegisterDefault[2], 0xC7));
+            this.PreRegionOperations.Add(new AlgoW25ClearStatusRegister(FpgaApiV04, Parameters, (byte)Parameters.StatusRegisterCount, Parameters.W25StatusRegisterDefault[0], (byte)(Parameters.W25StatusRegisterDefault[1] | 0x02), Parameters.W25StatusRegisterDefault[2], 0xC7));
             this.PreRegionOperations.Add(new AlgoW25ReadStatusRegister(FpgaApiV04, Parameters));
             this.PreRegionOperations.Add(new AlgoW25QxxRx_ClearFlexBlocks(FpgaApiV04, Parameters));
             this.PreRegionOperations.Add(new AlgoW25QxxRx_4ByteAddressMode(FpgaApiV04, Parameters));
@@ -274,13 +267,13 @@ namespace AlgoWinW25.W25QxxPW
             // rely on those numbers.
             int jobProcess = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.Job)
+            if (type == ExecutionFlowType.TypeProgramming)
             {
-                // Process value 0 means an erase job; every other value is treated as a program
+                // Process value 0 means a program job; every other value is treated as a verify
                 // job for the status steps below.
                 Parameters.JobOperation = (jobProcess == 0) ?
-                    JobOperation.Erase :
-                    JobOperation.Program;
+                    JobOperation.Program :
+                    JobOperation.Verify;
 
                 // These indices depend on the Add order of PreRegionOperations in Init: 0 IdCheck,
                 // 1 ReadUniqueId, 2 CheckSecurityRegisterProtection, 3 ClearStatusRegister, 4
@@ -295,9 +288,9 @@ namespace AlgoWinW25.W25QxxPW
                 queue.Enqueue(new DriverOperation(DriverOperationType.RegionIndependentRun, PreRegionOperations[6], null)); //4ByteAddressing
                 } 
 
-                // Security register protection check and status register reset run only for an
-                // erase job, after the status register has been read.
-                if (Parameters.JobOperation == JobOperation.Erase)
+                // Security register protection check and status register reset run only for a
+                // program job, after the status register has been read.
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     if (this.NumUserPages >=131072)
                     {
@@ -307,14 +300,14 @@ namespace AlgoWinW25.W25QxxPW
                     queue.Enqueue(new DriverOperation(DriverOperationType.RegionIndependentRun, PreRegionOperations[3], null)); //ClearStatusRegister
                 }
 
-                // 4 adds a CRC reference, then erase and blank check; 3 adds erase and blank
+                // 4 adds a smart erase blank check, then erase and blank check; 3 adds erase and blank
                 // check; 1 adds erase only; 2 adds blank check only. Any other value adds none of
                 // these.
                 int jobBce = Convert.ToInt32(JobBceProcessEnum);
 
                 if (jobBce == 4)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ChecksumCheckReference, null, enabledRegions)); //CRC Reference
+                    queue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions)); //Smart Erase Blank Check
                 }
 
                 if ((jobBce == 4) || (jobBce == 3) || (jobBce == 1))
@@ -347,9 +340,9 @@ namespace AlgoWinW25.W25QxxPW
                 }
 
             }
-            else if (type == ExecutionFlowType.Setup)
+            else if (type == ExecutionFlowType.TypeRead)
             {
-                Parameters.JobOperation = JobOperation.None;
+                Parameters.JobOperation = JobOperation.Read;
 
                 queue.Enqueue(new DriverOperation(DriverOperationType.RegionIndependentRun, PreRegionOperations[0], null)); //IdCheck
                 queue.Enqueue(new DriverOperation(DriverOperationType.RegionIndependentRun, PreRegionOperations[1], null)); //ReadUniqueId
@@ -358,8 +351,8 @@ namespace AlgoWinW25.W25QxxPW
                     queue.Enqueue(new DriverOperation(DriverOperationType.RegionIndependentRun, PreRegionOperations[6], null)); //4ByteAddressing
                 }
 
-                // Unlike a job, setup refuses to run without a region, since its only region step
-                // is the read.
+                // Unlike the programming flow, the read flow refuses to run without a region,
+                // since its only region step is the read.
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
@@ -373,9 +366,9 @@ namespace AlgoWinW25.W25QxxPW
 
             foreach (IRun operation in this.PostRegionOperations)
             {
-                // Outside setup, only enabled post operations are queued. The operations run in
+                // Outside the read flow, only enabled post operations are queued. The operations run in
                 // the order they were added.
-                if (operation.Enabled || type == ExecutionFlowType.Setup) //post operations are always added on Setup
+                if (operation.Enabled || type == ExecutionFlowType.TypeRead) //post operations are always added on read
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.RegionIndependentRun, operation, null));
                 }

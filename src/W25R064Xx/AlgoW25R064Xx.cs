@@ -226,7 +226,7 @@ namespace AlgoWinW25.W25R064Xx
             // Index 1 must stay the write-protection clear, which runs before the Unique ID read
             // at index 2.
             PreRegionOperations.Add(new AlgoW25R064XxClearWriteProtection(FpgaApiV04));
-            PreRegionOperations.Add(new ReadUniqueId(FpgaApiV04, Parameters));			    // Read and Output the Flash Device's Unique Id
+            PreRegionOperations.Add(new global::AlgoW25.AlgoW25ReadUniqueId(FpgaApiV04, Parameters));			    // Read and Output the Flash Device's Unique Id
             PreRegionOperations.Add(new AlgoW25CheckSecurityRegisterProtection(FpgaApiV04, Parameters)); // Check Security Registers for Lock Down
             // Index 4 writes the three power-up default status bytes. The trailing 0xC7 is passed
             // as it stands.
@@ -249,7 +249,7 @@ namespace AlgoWinW25.W25R064Xx
 
         /// <summary>
         /// Returns the Unique ID and an empty DeviceInfo as JSON. Parameters.UniqueId is filled by
-        /// the ReadUniqueId operation, which only runs in ProgramAndVerify jobs.
+        /// the ReadUniqueId operation, which only runs in Program jobs.
         /// </summary>
         public override string CollectDeviceInfo()
         {
@@ -267,17 +267,17 @@ namespace AlgoWinW25.W25R064Xx
 
             var jobProcess = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.ProgramAndVerifyOrVerifyOnly)
+            if (type == ExecutionFlowType.TypeProgramming)
             {
                 // JobProcess 0 means program and verify. Any other value is treated as verify
                 // only, and that path skips the Unique ID read, the security lock check and the
                 // status register init.
-                Parameters.JobOperation = jobProcess == 0 ? JobOperation.ProgramAndVerify : JobOperation.HybridVerifyOnly; // Job Operation needed for RPMC
+                Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify; // Job Operation needed for RPMC
 
                 queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, PreRegionOperations[0], null)); // ID Check
                 queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, PreRegionOperations[1], null)); // Clear Device Write Protection 
 
-                if (Parameters.JobOperation == JobOperation.ProgramAndVerify)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, PreRegionOperations[2], null)); // Read Unique ID
                     queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, PreRegionOperations[3], null)); // Check the Security Register Locked Status
@@ -285,15 +285,15 @@ namespace AlgoWinW25.W25R064Xx
 
                 }
 
-                // The BCE value picks the steps: 4 runs blank check, erase and program; 3 runs
-                // erase and program; 1 runs erase only; 2 runs program only. Any other value adds
-                // none of them.
+                // The BCE value picks the steps: 4 runs smart erase blank check, erase and blank
+                // check; 3 runs erase and blank check; 1 runs erase only; 2 runs blank check only.
+                // Any other value adds none of them.
                 var jobBceProcess = Convert.ToInt32(JobBceProcessEnum);
 
                 if (jobBceProcess == 4)
                 {
                     // Blank Check
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ChooseRegions, null, enabledRegions)); // Choose the Flash Regions to BlankCheck
+                    queue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions)); // Choose the Flash Regions to BlankCheck
                 }
 
                 if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1)
@@ -304,8 +304,8 @@ namespace AlgoWinW25.W25R064Xx
 
                 if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 2)
                 {
-                    // Program
-                    queue.Enqueue(new DriverOperation(DriverOperationType.NextVectorSpace, null, enabledRegions));
+                    // Blank Check
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // If enabled regions are specified by caller (they should be for this function)
@@ -316,20 +316,20 @@ namespace AlgoWinW25.W25R064Xx
                     {
                         // Add program/verify regions
                         case 0:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.ProgFlashPages, null, enabledRegions));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.VerifyFlash, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         // Add verify regions (RPMC)
                         case 1:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.VerifyFlash, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.MaxSpeedRead)
+            else if (type == ExecutionFlowType.TypeRead)
             {
                 // Do not use write or table since we are performing a max speed read of the device
-                Parameters.JobOperation = JobOperation.NoWriteToDevice;
+                Parameters.JobOperation = JobOperation.Read;
 
                 // Plan
                 queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, PreRegionOperations[0], null));		// ID Check
@@ -338,11 +338,11 @@ namespace AlgoWinW25.W25R064Xx
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     // Read Flash
-                    queue.Enqueue(new DriverOperation(DriverOperationType.MaxSpeedRead, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
-                    // A max-speed read with no regions is rejected here, before any post-region
+                    // A read with no regions is rejected here, before any post-region
                     // step is queued.
                     throw new ViperException(ErrorCodes.HardwareError, "ConstructOperationQueue has been called without a region enabled.");
                 }
@@ -351,16 +351,16 @@ namespace AlgoWinW25.W25R064Xx
             // Add the post-region operations (CRC)
             foreach (var operation in PostRegionOperations)
             {
-                // Post-region operations always run after the array steps, and a max-speed read
+                // Post-region operations always run after the array steps, and a read
                 // forces even disabled ones into the queue.
-                if (operation.Enabled || (type == ExecutionFlowType.MaxSpeedRead)) // For Max Speed Reads, add these operations even if they are disabled
+                if (operation.Enabled || (type == ExecutionFlowType.TypeRead)) // For Reads, add these operations even if they are disabled
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, operation, null));
                 }
             }
 			foreach (var operation in PostRegionOperationsSet2)
 			{
-				if (operation.Enabled || (type == ExecutionFlowType.MaxSpeedRead)) // For Max Speed Reads, add these operations even if they are disabled
+				if (operation.Enabled || (type == ExecutionFlowType.TypeRead)) // For Reads, add these operations even if they are disabled
 				{
 					queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, operation, null));
 				}
