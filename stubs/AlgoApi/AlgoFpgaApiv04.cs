@@ -163,7 +163,7 @@ namespace AlgoApi
             {
                 return Result($"ERROR: {_length} bytes expected, {_data?.Length ?? 0} received at 0x{_address:X8}");
             }
-            var data = _data.Take((int)_length).ToArray();
+            var data = _data.AsSpan(0, (int)_length).ToArray();
             if (transfer == Transfer.Write)
             {
                 return Result(_part.Program(_command.Cmd, _command.AddrLength, _address, data));
@@ -174,8 +174,8 @@ namespace AlgoApi
             {
                 return Result(error);
             }
-            var index = Enumerable.Range(0, read.Length).FirstOrDefault(i => read[i] != data[i], -1);
-            return index < 0
+            var index = read.AsSpan().CommonPrefixLength(data);
+            return index == read.Length
                 ? Result(null)
                 : Result($"ERROR: verify failed at 0x{_address + index:X8}, expected 0x{data[index]:X2}, read 0x{read[index]:X2}", (uint)(_address + index));
         }
@@ -193,7 +193,7 @@ namespace AlgoApi
             var address = (long)startPage * pageSize;
             var read = new byte[(long)numberOfPages * pageSize];
             var error = _part.Read(command.Cmd, command.AddrLength, address, read);
-            var index = error == null ? Array.FindIndex(read, b => b != 0xFF) : -1;
+            var index = error == null ? read.AsSpan().IndexOfAnyExcept((byte)0xFF) : -1;
             return Result(error ?? (index < 0 ? null : $"ERROR: not blank at 0x{address + index:X8}"));
         }
 

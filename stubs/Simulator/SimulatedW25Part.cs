@@ -33,7 +33,8 @@ namespace AlgoApi.Simulation
         {
             JedecId = jedecId;
             Dies = dies;
-            Array = Enumerable.Repeat((byte)0xFF, (int)arraySize).ToArray();
+            Array = new byte[arraySize];
+            System.Array.Fill(Array, (byte)0xFF);
             SecurityRegisters = Enumerable.Range(0, 3).Select(_ => Enumerable.Repeat((byte)0xFF, SecurityRegisterSize).ToArray()).ToArray();
             _statusRegisters = Enumerable.Range(0, dies).Select(_ => new byte[3]).ToArray();
             _uniqueIds = uniqueIds ?? Enumerable.Range(0, dies)
