@@ -149,6 +149,10 @@ namespace AlgoWinW25.Example
             algo.JobBceProcessEnum = (JobBceProcessControlList)flow.Bce;
             algo.MemoryRanges = data.Select(d => new MemoryRange(d.Key, 0, d.Value.Length)).ToList();
             algo.Init();
+            foreach (var d in data.Where(d => d.Key >= algo.MemoryRegions.Count || d.Value.Length > RegionSize(algo.MemoryRegions[d.Key])))
+            {
+                throw new ArgumentException($"{flow.Files[d.Key]} does not fit region {d.Key} of {type.Name}");
+            }
             var operations = algo.PreRegionOperations.Concat(algo.PreRegionOperationsSet2).Concat(algo.PostRegionOperations)
                 .Concat(algo.PostRegionOperationsSet2).Append(algo.EraseOperation).ToList();
             foreach (var setting in operationSettings)
@@ -320,12 +324,17 @@ namespace AlgoWinW25.Example
         {
             var operation = region.BlankCheckOperation.OfType<IRepeatDataV3>().First();
             var pattern = operation.RepeatData;
-            var data = new byte[region.NumberOfSlices * region.SliceSizeBytes];
+            var data = new byte[RegionSize(region)];
             for (var i = 0; i < data.Length; i += pattern.Length)
             {
                 pattern.AsSpan(0, Math.Min(pattern.Length, data.Length - i)).CopyTo(data.AsSpan(i));
             }
             Compare(region, operation, data, api);
+        }
+
+        private static long RegionSize(IMemoryRegion region)
+        {
+            return region.NumberOfSlices * region.SliceSizeBytes;
         }
 
         private static bool IsBlank(MemoryRegionV3 region, AlgoFpgaApiv04 api)
@@ -344,7 +353,7 @@ namespace AlgoWinW25.Example
         private static byte[] Read(MemoryRegionV3 region)
         {
             var operation = region.Operations.OfType<IProduceData>().First();
-            var data = new byte[region.NumberOfSlices * region.SliceSizeBytes];
+            var data = new byte[RegionSize(region)];
             operation.BeginRange(region, 0);
             foreach (var slice in Slices(region, data))
             {
