@@ -10,7 +10,7 @@ namespace AlgoWinW25.W25Q512Xx
     public class AlgoW25Q512XxAlgorithmSettings : AlgoW25AlgorithmSettings
     {
         public AlgoW25                  Ref;
-        public byte[][] UniqueIds;
+        public byte[][] UniqueIds = { new byte[8], new byte[8], new byte[8], new byte[8] };
         public uint NumberOfDies;
 
         public AlgoW25Q512XxAlgorithmSettings(AlgoW25 classRef) : base(classRef)
