@@ -159,7 +159,7 @@ namespace AlgoWinW25
             PreRegionOperations.Add(new AlgoW25ReadStatusRegister(FpgaApiV04, Parameters));
 
             // The only post-region operation. It runs when enabled, and always runs in the
-            // security-register flow.
+            // read flow.
             PostRegionOperations.Add(new AlgoW25StatusRegister2Bytes(FpgaApiV04, Parameters, true));
             EraseOperation = new AlgoW25Erase(FpgaApiV04, Parameters);
         }

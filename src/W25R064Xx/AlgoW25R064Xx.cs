@@ -328,7 +328,7 @@ namespace AlgoWinW25.W25R064Xx
             }
             else if (type == ExecutionFlowType.TypeRead)
             {
-                // Do not use write or table since we are performing a max speed read of the device
+                // Do not use write or table since we are performing a read of the device
                 Parameters.JobOperation = JobOperation.Read;
 
                 // Plan
