@@ -296,25 +296,28 @@ namespace AlgoWinW25.Example
         private static void Write(MemoryRegionV3 region, IConsumeData operation, byte[] data, AlgoFpgaApiv04 api)
         {
             (operation as ISliceOperation)?.BeginRange(region, 0);
-            foreach (var slice in Slices(region, data))
-            {
-                operation.BeginWrite(slice);
-                api.WriteSliceData(slice.Data);
-                operation.EndWrite(slice);
-            }
+            Transfer(region, data, api, operation.BeginWrite, operation.EndWrite);
             (operation as ISliceOperation)?.EndRange();
         }
 
         private static void Compare(MemoryRegionV3 region, IConsumeDataV3 operation, byte[] data, AlgoFpgaApiv04 api)
         {
             (operation as ISliceOperationV3)?.BeginRange(region, 0);
+            Transfer(region, data, api, operation.BeginWrite, operation.EndWrite);
+            (operation as ISliceOperationV3)?.EndRange(new int[0]);
+        }
+
+        /// <summary>
+        /// Hands each slice's data to the API between the operation's BeginWrite and EndWrite.
+        /// </summary>
+        private static void Transfer(MemoryRegionV3 region, byte[] data, AlgoFpgaApiv04 api, Action<IMultiSlice> beginWrite, Action<IMultiSlice> endWrite)
+        {
             foreach (var slice in Slices(region, data))
             {
-                operation.BeginWrite(slice);
+                beginWrite(slice);
                 api.WriteSliceData(slice.Data);
-                operation.EndWrite(slice);
+                endWrite(slice);
             }
-            (operation as ISliceOperationV3)?.EndRange(new int[0]);
         }
 
         /// <summary>

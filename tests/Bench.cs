@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using AlgoWinW25.Example;
 using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace AlgoWinW25.Tests
 {
@@ -13,7 +14,8 @@ namespace AlgoWinW25.Tests
     {
         private readonly string _folder = Directory.CreateTempSubdirectory("w25-").FullName;
 
-        public const string Algorithms = "AlgoW25 AlgoW25QxxBx AlgoW25QxxEw AlgoW25QxxFx AlgoW25QxxRx AlgoW25XxxCl AlgoW25Q512Xx AlgoW25QxxPW AlgoW25R064Xx";
+        public static TheoryData<string> All =>
+            new TheoryData<string>("AlgoW25 AlgoW25QxxBx AlgoW25QxxEw AlgoW25QxxFx AlgoW25QxxRx AlgoW25XxxCl AlgoW25Q512Xx AlgoW25QxxPW AlgoW25R064Xx".Split(' '));
 
         public string Output { get; private set; }
 

@@ -8,10 +8,8 @@ namespace AlgoWinW25.Tests
     /// </summary>
     public class IdAndAddressModeTests
     {
-        public static TheoryData<string> All => new TheoryData<string>(Bench.Algorithms.Split(' '));
-
         [Theory]
-        [MemberData(nameof(All))]
+        [MemberData(nameof(Bench.All), MemberType = typeof(Bench))]
         public void APartWithAnotherIdIsRefusedBeforeAnythingElseRuns(string algorithm)
         {
             using var bench = new Bench();

@@ -9,10 +9,8 @@ namespace AlgoWinW25.Tests
     /// </summary>
     public class StartTests
     {
-        public static TheoryData<string> All => new TheoryData<string>(Bench.Algorithms.Split(' '));
-
         [Theory]
-        [MemberData(nameof(All))]
+        [MemberData(nameof(Bench.All), MemberType = typeof(Bench))]
         public void ProgramThenReadGivesTheImageAndBlankBeyond(string algorithm)
         {
             using var bench = new Bench();
@@ -26,7 +24,7 @@ namespace AlgoWinW25.Tests
         }
 
         [Theory]
-        [MemberData(nameof(All))]
+        [MemberData(nameof(Bench.All), MemberType = typeof(Bench))]
         public void VerifyOnlyFailsAtTheFirstDifferingAddressAndPassesOnTheSameData(string algorithm)
         {
             using var bench = new Bench();
@@ -42,7 +40,7 @@ namespace AlgoWinW25.Tests
         }
 
         [Theory]
-        [MemberData(nameof(All))]
+        [MemberData(nameof(Bench.All), MemberType = typeof(Bench))]
         public void EraseLeavesTheArrayBlank(string algorithm)
         {
             using var bench = new Bench();
@@ -54,7 +52,7 @@ namespace AlgoWinW25.Tests
         }
 
         [Theory]
-        [MemberData(nameof(All))]
+        [MemberData(nameof(Bench.All), MemberType = typeof(Bench))]
         public void BlankCheckPassesOnABlankPartAndFailsOnAProgrammedOne(string algorithm)
         {
             using var bench = new Bench();
@@ -66,7 +64,7 @@ namespace AlgoWinW25.Tests
         }
 
         [Theory]
-        [MemberData(nameof(All))]
+        [MemberData(nameof(Bench.All), MemberType = typeof(Bench))]
         public void SmartEraseSkipsTheEraseOnlyWhenBlank(string algorithm)
         {
             using var bench = new Bench();
