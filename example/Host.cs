@@ -149,9 +149,9 @@ namespace AlgoWinW25.Example
             algo.JobBceProcessEnum = (JobBceProcessControlList)flow.Bce;
             algo.MemoryRanges = data.Select(d => new MemoryRange(d.Key, 0, d.Value.Length)).ToList();
             algo.Init();
-            foreach (var d in data.Where(d => d.Key >= algo.MemoryRegions.Count || d.Value.Length > RegionSize(algo.MemoryRegions[d.Key])))
+            foreach (var index in files.Keys.Where(i => i >= algo.MemoryRegions.Count || data.ContainsKey(i) && data[i].Length > RegionSize(algo.MemoryRegions[i])))
             {
-                throw new ArgumentException($"{flow.Files[d.Key]} does not fit region {d.Key} of {type.Name}");
+                throw new ArgumentException($"{type.Name} region {index} cannot take {files[index]}");
             }
             var operations = algo.PreRegionOperations.Concat(algo.PreRegionOperationsSet2).Concat(algo.PostRegionOperations)
                 .Concat(algo.PostRegionOperationsSet2).Append(algo.EraseOperation).ToList();

@@ -1,6 +1,7 @@
 // Stand-in for the device-programmer host framework's logger: writes each message to the console.
 using System;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace DataIO.Logger
 {
@@ -24,6 +25,7 @@ namespace DataIO.Logger
         /// <summary>
         /// A logger named after the class whose static initializer asks for it.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DAIOLogger GetCurrentClassLogger()
         {
             return new DAIOLogger(new StackFrame(1).GetMethod()?.DeclaringType?.Name ?? "Algo");

@@ -171,6 +171,7 @@ namespace AlgoApi.Simulation
                     return true;
                 case 0x98:
                     _blockLocks = false;
+                    _writeEnabled = false;
                     return true;
                 case 0xC2:
                     if (data.Length == 0 || data[0] >= Dies)
