@@ -51,41 +51,20 @@ namespace AlgoApi
     }
 
     /// <summary>
-    /// One SPI command: opcode, lanes, address length, dummy cycles and busy polling.
+    /// One SPI command: opcode, lanes, address length, dummy cycles and busy polling. The simulated
+    /// part needs the opcode and the address length.
     /// </summary>
     public class SQspiCommandParameters
     {
-        public string CmdName { get; }
         public byte Cmd { get; }
-        public uint CmdLane { get; }
-        public uint AddrLane { get; }
-        public uint DataLane { get; }
         public uint AddrLength { get; }
-        public uint DummyValue { get; }
-        public uint DummyCount { get; }
-        public uint BusyStatusPosition { get; }
-        public uint BusyCorrectPolarity { get; }
-        public uint BusyStatusMask { get; }
-        public uint AddrValueLength { get; }
-        public uint TimeoutMicroSec { get; }
 
         public SQspiCommandParameters(string cmdName, uint cmd, uint cmdLane = 1, uint addrLane = 0, uint dataLane = 0,
             uint addrLength = 0, uint dummyValue = 0, uint dummyCount = 0, uint busyStatusPosition = 0,
             uint busyCorrectPolarity = 0, uint busyStatusMask = 0, uint addrValueLength = 0, uint timeoutMicroSec = 0)
         {
-            CmdName = cmdName;
             Cmd = (byte)cmd;
-            CmdLane = cmdLane;
-            AddrLane = addrLane;
-            DataLane = dataLane;
             AddrLength = addrLength;
-            DummyValue = dummyValue;
-            DummyCount = dummyCount;
-            BusyStatusPosition = busyStatusPosition;
-            BusyCorrectPolarity = busyCorrectPolarity;
-            BusyStatusMask = busyStatusMask;
-            AddrValueLength = addrValueLength;
-            TimeoutMicroSec = timeoutMicroSec;
         }
     }
 
