@@ -140,7 +140,7 @@ namespace AlgoWinW25.Example
         {
             output.WriteLine($"== {flow.Type} job {flow.Job}, blank check/erase {flow.Bce}");
             var algo = (AlgoW25)Activator.CreateInstance(type);
-            var files = flow.Files.ToDictionary(f => f.Key, f => f.Value);
+            var files = flow.Files;
             var data = flow.Type == ExecutionFlowType.TypeProgramming ? files.ToDictionary(f => f.Key, f => File.ReadAllBytes(f.Value)) : new Dictionary<int, byte[]>();
             var operationSettings = flow.Settings.Where(s => !Set(algo, s.Key, s.Value)).ToList();
             algo.FpgaApi = api;
