@@ -41,8 +41,12 @@ namespace AlgoWinW25
 
       var parms = new SQspiCommandParameters("Read Status Register 2", (byte)FsOpCodes.ReadStatusRegister2);
       byte[] dataIn;
-      // The read result is not checked, and dataIn[0] assumes at least one byte came back.
-      _api.ReadDataFifo(parms, 0, 1, 1, out dataIn);
+      var response = _api.ReadDataFifo(parms, 0, 1, 1, out dataIn);
+      if (response.Fail)
+      {
+        throw new ViperExceptions.ViperException(ErrorCodes.IoFailure,
+                                                 string.Format(" Failed to read Status Register 2 - Status: {0:X}  ", response.ResponseValue));
+      }
 
       // check bits 13-12-11
       byte tstBit = 0x08;

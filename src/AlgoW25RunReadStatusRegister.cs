@@ -361,6 +361,8 @@ namespace AlgoWinW25
                         // Registers are read back with opcodes different from the write ones:
                         // 0x05, 0x35 and 0x15, against 0x01, 0x31 and 0x11.
                         AlgoApi.spiApiResponse respRead = _api.ReadDataFifo(spicmd, 0U, 1U, 1U, out var readData);
+                        if (respRead.Fail)
+                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, string.Format(" Failed to read Status Register 1 - Status:0x{0:X8} - {1}  ", respRead.ResponseValue, respRead.ResponseString));
                         Logger.Info($"Read - Status Register 1: {readData[0]:X2}");
                         // The raw unmasked byte replaces the configured StatusReg1. Later checks
                         // on this instance compare against the value that was read.
@@ -369,12 +371,16 @@ namespace AlgoWinW25
                         //Status Register 2
                         spicmd = new AlgoApi.SQspiCommandParameters("Read Status Register 2", 0x35U, 1U, 0, 1U, 0U, 0, 0U, 0U);
                         respRead = _api.ReadDataFifo(spicmd, 0U, 1U, 1U, out var readData2);
+                        if (respRead.Fail)
+                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, string.Format(" Failed to read Status Register 2 - Status:0x{0:X8} - {1}  ", respRead.ResponseValue, respRead.ResponseString));
                         Logger.Info($"Read - Status Register 2: {readData2[0]:X2}");
                         StatusReg2 = readData2[0];
 
                         //Status Register 3
                         spicmd = new AlgoApi.SQspiCommandParameters("Read Status Register 3", 0x15U, 1U, 0, 1U, 0U, 0, 0U, 0U);
                         respRead = _api.ReadDataFifo(spicmd, 0U, 1U, 1U, out var readData3);
+                        if (respRead.Fail)
+                            throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, string.Format(" Failed to read Status Register 3 - Status:0x{0:X8} - {1}  ", respRead.ResponseValue, respRead.ResponseString));
                         Logger.Info($"Read - Status Register 3: {readData3[0]:X2}");
                         StatusReg3 = readData3[0];
 

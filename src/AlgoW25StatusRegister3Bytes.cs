@@ -145,17 +145,23 @@ namespace AlgoWinW25
                     // values saved after Read can therefore hold bits outside the mask.
                     cmd = new SQspiCommandParameters("Read Status Register 1", 0x05, 0x1, 0x0, 0x1, 0x0, 0x0, 0x0, 0x0);
                     // The read requests one byte and only readData[0] is used.
-                    _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] readData);
+                    result = _api.ReadDataFifo(cmd, 0, 1, 1, out byte[] readData);
+                    if (result.Fail)
+                        throw new ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, $" Failed to read Status Register 1 - Status:0x{result.ResponseValue:X8} - {result.ResponseString}  ");
                     Logger.Info($"Read - Status Register 1: {readData[0]:X2}");
                     StatusReg1 = readData[0];
 
                     cmd = new SQspiCommandParameters("Read Status Register 2", 0x35, 0x1, 0x0, 0x1, 0x0, 0x0, 0x0, 0x0);
-                    _api.ReadDataFifo(cmd, 0, 1, 1, out readData);
+                    result = _api.ReadDataFifo(cmd, 0, 1, 1, out readData);
+                    if (result.Fail)
+                        throw new ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, $" Failed to read Status Register 2 - Status:0x{result.ResponseValue:X8} - {result.ResponseString}  ");
                     Logger.Info($"Read - Status Register 2: {readData[0]:X2}");
                     StatusReg2 = readData[0];
 
                     cmd = new SQspiCommandParameters("Read Status Register 3", 0x15, 0x1, 0x0, 0x1, 0x0, 0x0, 0x0, 0x0);
-                    _api.ReadDataFifo(cmd, 0, 1, 1, out readData);
+                    result = _api.ReadDataFifo(cmd, 0, 1, 1, out readData);
+                    if (result.Fail)
+                        throw new ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, $" Failed to read Status Register 3 - Status:0x{result.ResponseValue:X8} - {result.ResponseString}  ");
                     Logger.Info($"Read - Status Register 3: {readData[0]:X2}");
                     StatusReg3 = readData[0];
 

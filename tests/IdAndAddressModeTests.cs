@@ -1,4 +1,8 @@
 using System.Linq;
+using AlgoApi;
+using AlgoApi.Simulation;
+using AlgoFoundation;
+using ViperExceptions;
 using Xunit;
 
 namespace AlgoWinW25.Tests
@@ -68,6 +72,20 @@ namespace AlgoWinW25.Tests
             bench.Write("img.bin", Bench.Pattern(700, 1));
 
             Assert.Equal(0, bench.Run($"{algorithm} --bce 3 --set StatusReg3={statusRegister3} program 0=img.bin --job {eraseJob} --bce 1 program --job 1 --bce 2 program"));
+        }
+
+        [Theory]
+        [InlineData(typeof(AlgoW25QxxRx))]
+        [InlineData(typeof(W25R064Xx.AlgoW25R064Xx))]
+        public void AStatusRegister3ThatCannotBeReadStopsTheBlockUnlock(System.Type type)
+        {
+            var algo = (AlgoW25)System.Activator.CreateInstance(type);
+            algo.FpgaApi = new AlgoFpgaApiv04(new SimulatedW25Part(algo.ChipId, algo.NumUserPages * algo.PageSize));
+            algo.Init();
+            var unlock = algo.PreRegionOperations.Single(o => o is W25QxxRx.AlgoW25QxxRx_ClearFlexBlocks || o is W25R064Xx.AlgoW25R064XxClearWriteProtection);
+
+            // Not powered up, the part answers no read.
+            Assert.Equal(ErrorCodes.IoFailure, Assert.Throws<ViperException>(unlock.Run).ErrorCode);
         }
 
         [Theory]

@@ -79,7 +79,11 @@ namespace AlgoWinW25.W25QxxRx
 
 			// SR3 bit 0 is read here as the current address mode. If it is still clear, the switch
 			// did not take effect, and any later 4-byte command would be misaddressed.
-			_api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] response);
+			spiApiResponse readResponse = _api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] response);
+			if (readResponse.Fail)
+			{
+				throw new ViperException(ErrorCodes.IoFailure, $" Failed to read Status Register 3 - Status: {readResponse.ResponseValue:X}  ");
+			}
 
 			if ((response[0] & 0x01) != 0x01)
 			{
@@ -169,7 +173,11 @@ namespace AlgoWinW25.W25QxxRx
 				"Read Status Register 3" /* cmdName */, 0x15 /* cmd */, 1 /* cmdLane */, 0 /* addrLane */, 1 /* dataLane */,
 				0 /* addrLength */, 0x00 /* dummyValue */, 0 /* dummyCount */);
 
-			_api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] response);
+			spiApiResponse readResponse = _api.ReadDataFifo(cmdParams, 0, 1, 1, out byte[] response);
+			if (readResponse.Fail)
+			{
+				throw new ViperException(ErrorCodes.IoFailure, $" Failed to read Status Register 3 - Status: {readResponse.ResponseValue:X}  ");
+			}
 
 			// Check for Write Protection Selection 
 			if ((response[0] & 0x04) == 0x04)

@@ -427,7 +427,12 @@ namespace AlgoWinW25.W25R064Xx
         public void Run()
         {
 			// Read Status Register 3
-			if((_api.ReadSpecialData(0x15, 1, 10, 0).ResponseData[0] & 0x04) == 0x04)
+			apiResponseDetails readResponse = _api.ReadSpecialData(0x15, 1, 10, 0);
+			if (readResponse.Status != spiApiResponseStatus.spiApiSuccessful)
+			{
+				throw new ViperException(ErrorCodes.IoFailure, " Failed to read Status Register 3 ");
+			}
+			if((readResponse.ResponseData[0] & 0x04) == 0x04)
 			{
 				Logger.Info("Write Protection is selected clearing individual block protection");
 				// Unlock all the write protections
