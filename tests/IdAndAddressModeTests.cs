@@ -88,6 +88,16 @@ namespace AlgoWinW25.Tests
             Assert.Equal(ErrorCodes.IoFailure, Assert.Throws<ViperException>(unlock.Run).ErrorCode);
         }
 
+        [Fact]
+        public void ThePartNamesOfferTheDeviceOfTheMenu()
+        {
+            using var bench = new Bench();
+
+            Assert.Equal(0, bench.Run("AlgoW25R064Xx"));
+
+            Assert.Contains("Part names: W25R512JVEIN", bench.Output);
+        }
+
         [Theory]
         [InlineData(2)]
         [InlineData(4)]

@@ -174,7 +174,7 @@ namespace AlgoWinW25.W25QxxPW
         W25StatusRegisterMask = W25StatusRegisterMask,
         StatusRegisterCount = 3,
         Support4ByteAddressing = Support4ByteAddressing,
-        W25CheckFactorySfdpBit = true,
+        W25CheckFactorySfdpBit = W25CheckFactorySfdpBit,
     };
 
         IDictionary<string, string> parameters = new Dictionary<string, string>();

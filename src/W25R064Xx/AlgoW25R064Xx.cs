@@ -30,7 +30,7 @@ namespace AlgoWinW25.W25R064Xx
             DeviceId = 0x969A;
             MemorySize = "512MBit"; // W25R Family: "64MBit", "128MBit", "256MBit", "512MBit"
             DeviceMenuName = "W25R512JVEIN";
-            PartNamesString = "W25R128JVEIN";
+            PartNamesString = "W25R512JVEIN";
             DevicePackage = "WSON8"; // WSON8 or SOP16
             AdapterListString = "120104";
             // The page count is derived from a bit count: 268435456 / 1024 gives 262144 pages,
