@@ -23,11 +23,7 @@ namespace AlgoWinW25
         private byte _clearValue2;
         private byte _clearValue3;
         private byte _clearCount;
-        /// <summary>
-        /// The field is static, so every instance shares it, and the last constructor to run sets
-        /// the mask used by all instances.
-        /// </summary>
-        private static byte _maskOtpBitsRegister2;
+        private byte _maskOtpBitsRegister2;
 
         /// <summary>
         /// This operation is optional
@@ -94,8 +90,6 @@ namespace AlgoWinW25
             _clearValue1 = clearValue1;
             _clearValue2 = clearValue2;
             _clearValue3 = clearValue3;
-            // This overwrites the shared static mask for every existing instance, not just this
-            // one.
             _maskOtpBitsRegister2 = maskOtpBitsRegister2;
         }
 
@@ -965,14 +959,12 @@ namespace AlgoWinW25
                                 var f4 = f3.Split(" ");
                                 var f5 = f4[f4.Length - 1].Split('x');
                                 // Only the low byte of the parsed address is kept, as an offset
-                                // within a page. The slice offset times the page size is
-                                // subtracted from it, and the uint result wraps if that product is
-                                // larger.
+                                // within a page.
                                 uint offset = UInt32.Parse(f5[f5.Length - 1], System.Globalization.NumberStyles.HexNumber) & 0xFF;
                                 // On failure, the count is advanced only by this partial figure
                                 // and then the exception is thrown, so the slice length added
                                 // below is never reached.
-                                _parms.ProgrammedBytes += offset - (slice.SliceOffset * _parms.PageSize);
+                                _parms.ProgrammedBytes += offset;
                             }
                         }
                     }

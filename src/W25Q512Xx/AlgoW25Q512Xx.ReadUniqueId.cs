@@ -74,7 +74,8 @@ namespace AlgoWinW25.W25Q512Xx
         {
             // 0xC2 is sent with the die address before every ID read, so each read directly
             // follows its own die select.
-            _api.SendCommand(out var res,(byte)0xc2, dieAddress, 1, 8);
+            if (_api.SendCommand(out var res,(byte)0xc2, dieAddress, 1, 8))
+                throw new ViperException(ErrorCodes.ReadUniqueId, "Select die "+dieAddress+" Error !!! ");
             var cmdUidRead = new byte[] {0x4b, 0x00, 0x00, 0x00, 0x00};
             var r = _api.ReadSpecialMemory(cmdUidRead, 8, 4, 8, 1);
             Logger.Info("Unique Id from die {0} on device: {1}",dieAddress, _api.CreateStringFromBuffer("",r.ResponseData));

@@ -81,7 +81,8 @@ namespace AlgoWinW25.W25Q512Xx
         private apiResponseDetails ReadUniqueIdFromTargetDie(uint dieAddress)
         {
             // Send GDA (Die Address) command, to switch the target die
-            _api.SendCommand(out var _, 0xC2, dieAddress, 1, 8);
+            if (_api.SendCommand(out var _, 0xC2, dieAddress, 1, 8))
+                throw new ViperException(ErrorCodes.FailedToReadUniqueId, "Select die " + dieAddress + " Error !!! ");
             // support multi-die on read unique id
             // Buffer of special command 0x4B
             var write = new byte[] { 0x4B, 0x00, 0x00, 0x00, 0x00 };
