@@ -50,7 +50,7 @@ namespace AlgoWinW25
       W25NoResetHoldBit = false;
       base.Keywords = "Serial NOR Flash";
       // DeviceId feeds CalculateDriverId below, so it must be set before DriverId is computed.
-      base.DeviceId = (ushort)39266;
+      base.DeviceId = 39266;
       base.MemorySize = "1MBit";
       base.Manufacturer = ManufacturerList.Macronix;
       base.DeviceMenuName = "W25X10CLSNIG";

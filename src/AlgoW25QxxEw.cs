@@ -31,9 +31,7 @@ namespace AlgoWinW25
             Version = 1;
             AlgoFlavor = 0;
             Keywords = "Serial NOR Flash";
-            // The cast to ushort keeps DeviceId within 16 bits, and DriverId is computed from it
-            // below.
-            DeviceId = (ushort)(16811);
+            DeviceId = 16811;
             MemorySize = "4MBit";
             Manufacturer = ManufacturerList.Winbond;
             DeviceMenuName = "W25Q40EWSNIG";

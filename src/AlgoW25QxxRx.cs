@@ -473,7 +473,7 @@ namespace AlgoWinW25
 			uint maxSimSectors = 16;
 			// 64 KBytes erase
 			SQspiCommandParameters qEraseBlock = new SQspiCommandParameters("Block Erase Command - 64K", 0xD8,
-				1, 1, 1, (uint)(_parms.Support4ByteAddressing ? 4 : 3), 0, 0, 5, 6, 4294967295 - 1, 0, uint.MaxValue);
+				1, 1, 1, (uint)(_parms.Support4ByteAddressing ? 4 : 3), 0, 0, 5, 6, 0xFFFFFFFE, 0, uint.MaxValue);
 
 			// One sector is 64 KB, which is 256 pages, so the sector count is NumUserPages / 256.
 			// For 65536 pages that gives 256 sectors. Any remainder below 256 pages is dropped.
@@ -485,10 +485,9 @@ namespace AlgoWinW25
 			for (uint sector = 0; sector < sectors; sector += maxSimSectors)
 			{
 				// The byte offset of the batch start is the sector index times 65536. For example,
-				// sector 16 gives 0x100000. The result is cast to uint, so offsets above 4 GB
-				// would wrap.
-				uint startOffset = (uint)(sector * (64 * 1024));
-				_api.EraseDevice(qEraseBlock, (uint)maxSimSectors, (uint)(64 * 1024), (uint)startOffset, (uint)(64 * 1024));
+				// sector 16 gives 0x100000. Offsets above 4 GB would wrap.
+				uint startOffset = sector * (64 * 1024);
+				_api.EraseDevice(qEraseBlock, maxSimSectors, 64 * 1024, startOffset, 64 * 1024);
 				// The batch must finish before the next one starts. A failure stops the erase and
 				// reports the batch start offset, not the exact failing sector.
 				res = _api.EndVerifyData(20000);
@@ -501,7 +500,7 @@ namespace AlgoWinW25
 			}
 
 			SQspiCommandParameters qEraseSecRgsCommand = new SQspiCommandParameters("Erase Security Register",
-				0x44, 1, 1, 1, (uint)(_parms.Support4ByteAddressing ? 4 : 3), 0, 0, 5, 6, (4294967295 - 1), 0, uint.MaxValue);
+				0x44, 1, 1, 1, (uint)(_parms.Support4ByteAddressing ? 4 : 3), 0, 0, 5, 6, 0xFFFFFFFE, 0, uint.MaxValue);
 
 			SQspiCommandParameters qSr2ReadCommand = new SQspiCommandParameters("Read Status Register 2", 0x35,
 				1, 0, 1, 0, 0, 0);
@@ -520,8 +519,8 @@ namespace AlgoWinW25
 				if ((readSecurityRegister2[0] & bitPlace) == 0)
 				{
 					// 4 KBytes erase
-					uint startOffset = (uint)(secRgsNo * (1 << 12));
-					_api.EraseDevice(qEraseSecRgsCommand, 1, (uint)(1 << 12), startOffset, (uint)(1 << 12));
+					uint startOffset = secRgsNo * (1 << 12);
+					_api.EraseDevice(qEraseSecRgsCommand, 1, 1 << 12, startOffset, 1 << 12);
 					res = _api.EndVerifyData(20000);
 					if (res.Fail)
 					{

@@ -78,7 +78,7 @@ namespace AlgoWinW25
             SQspiCommandParameters ReadCommand = new SQspiCommandParameters("Fast Read Dual", 0x3b, 0x01, 0x01, 0x02, 0x03, 0x00, 0x08);
 
 
-            SQspiCommandParameters command = new SQspiCommandParameters("Page Programming", PAGE_PROGRAM_COMMAND, 0x01, 0x01, 0x01, 0x03, 0x00, 0x00,(uint) 0x05, (uint)0x06, (uint)0xFC, (uint)0x00, (uint)0xFF);
+            SQspiCommandParameters command = new SQspiCommandParameters("Page Programming", PAGE_PROGRAM_COMMAND, 0x01, 0x01, 0x01, 0x03, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
 
             Parameters = new AlgoW25AlgorithmSettings(this)
             {

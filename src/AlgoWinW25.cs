@@ -335,10 +335,8 @@ namespace AlgoWinW25
                 {
                     uint addr = i * sectorSize;
                     _api.EraseDevice(com, numOfPagesToErase, sectorSize, addr, sectorSize);
-                    // This waits up to 20000 for the device status after each erase call. The cast
-                    // requires the api to also be an AlgoFpgaApi at runtime, or it throws
-                    // InvalidCastException.
-                    spiApiResponse loop = ((AlgoFpgaApi)_api).EndVerifyData(20000);  // wait for status
+                    // This waits up to 20000 for the device status after each erase call.
+                    spiApiResponse loop = _api.EndVerifyData(20000);  // wait for status
                     if (loop.Fail)
                         throw new ViperException(ErrorCodes.DevErase,
                             string.Format(" {0} at address 0x{1:X} - status 0x{2:X8} ", loop.ResponseString, addr, loop.ResponseValue));
@@ -367,7 +365,7 @@ namespace AlgoWinW25
                 {
                     uint addr = i * blockSize;
                     _api.EraseDevice(com, numOfPagesToErase, blockSize, addr, blockSize);
-                    spiApiResponse loop = ((AlgoFpgaApi)_api).EndVerifyData(20000);  // wait for status
+                    spiApiResponse loop = _api.EndVerifyData(20000);  // wait for status
                     if (loop.Fail)
                         throw new ViperException(ErrorCodes.DevErase,
                             string.Format(" {0} at address 0x{1:X} ", loop.ResponseString, addr));
@@ -396,7 +394,7 @@ namespace AlgoWinW25
                         // 0x3000. Page 0 is never erased here.
                         uint addr = i * securityPageSize;
                         _api.EraseDevice(com, 1, securityPageSize, addr, securityPageSize);
-                        spiApiResponse loop = ((AlgoFpgaApi)_api).EndVerifyData(20000);  // wait for status
+                        spiApiResponse loop = _api.EndVerifyData(20000);  // wait for status
                         if (loop.Fail)
                             throw new ViperException(ErrorCodes.DevErase,
                                 string.Format(" {0} at address 0x{1:X} ", loop.ResponseString, addr));

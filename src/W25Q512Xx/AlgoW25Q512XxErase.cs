@@ -62,7 +62,7 @@ public class AlgoW25Q512XxErase : IRun
             _api.EraseDevice(blockEraseCommand, blockEraseNumberOfDwords, 65536u, blockEraseRamOffset, 65536u);
             // Each batch must finish within 20 seconds before the next starts; a failure stops
             // with the address of that batch.
-            spiApiResponse statusRegisterResponse = ((AlgoApi.AlgoFpgaApi)_api).EndVerifyData(20000u);
+            spiApiResponse statusRegisterResponse = _api.EndVerifyData(20000u);
             if (statusRegisterResponse.Fail)
             {
                 throw new ViperException(ErrorCodes.VerifyDataFailed, $" {statusRegisterResponse.ResponseString} at address 0x{blockEraseRamOffset:X} ");
@@ -71,7 +71,7 @@ public class AlgoW25Q512XxErase : IRun
         if (_parms.SecurityRegisterEnabled)
         {
             SQspiCommandParameters blockEraseSecureCommand = new SQspiCommandParameters("Erase Security Register", 68u, 1u, 1u, 1u, 3u, 0u, 0u, 5u, 6u, 4294967294u, 0u, uint.MaxValue);
-            apiResponseDetails apiResponseDetails = ((AlgoApi.AlgoFpgaApi)_api).ReadSpecialData(53, 1u, 10u, 0);
+            apiResponseDetails apiResponseDetails = _api.ReadSpecialData(53, 1u, 10u, 0);
             // Bits 3, 4 and 5 of the read byte are tested for registers 1 to 3; a set bit skips
             // the erase.
             byte mask = 0x8;
@@ -83,7 +83,7 @@ public class AlgoW25Q512XxErase : IRun
                     // Register j is erased at j * 4096, so 0x1000, 0x2000 and 0x3000.
                     uint securityRegisterAddress = j * 4096;
                     _api.EraseDevice(blockEraseSecureCommand, securityRegisterBlockCount, 4096u, securityRegisterAddress, 4096u);
-                    spiApiResponse statusRegisterResponse2 = ((AlgoApi.AlgoFpgaApi)_api).EndVerifyData(20000u);
+                    spiApiResponse statusRegisterResponse2 = _api.EndVerifyData(20000u);
                     if (statusRegisterResponse2.Fail)
                     {
                         throw new ViperException(ErrorCodes.VerifyDataFailed, $" {statusRegisterResponse2.ResponseString} at address 0x{securityRegisterAddress:X} ");

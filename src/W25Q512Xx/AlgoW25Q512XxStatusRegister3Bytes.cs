@@ -119,17 +119,17 @@ namespace AlgoWinW25.W25Q512Xx
                     else
                     {
                         // Read Status Register 1 (BP2,BP1,BP0,TB,SEC,SRP0)
-                        var apiResponse = _api.ReadSpecialData((byte)0x05, 1, 10, 0);
+                        var apiResponse = _api.ReadSpecialData(0x05, 1, 10, 0);
                         Logger.Info(_api.CreateStringFromBuffer("Read - Status Register1: ", apiResponse.ResponseData));
                         // This replaces the configured value with what the device holds, so any
                         // later Validate or verify uses device contents.
                         StatusReg1 = apiResponse.ResponseData[0];
                         // Read Status Register 2 (SUS/CMP/LB3/LB2/LB1/R/QE/SRP1)
-                        apiResponse = _api.ReadSpecialData((byte)0x35, 1, 10, 0);
+                        apiResponse = _api.ReadSpecialData(0x35, 1, 10, 0);
                         Logger.Info(_api.CreateStringFromBuffer("Read - Status Register2: ", apiResponse.ResponseData));
                         StatusReg2 = apiResponse.ResponseData[0];
                         // Read Status Register 3 (HOLD_RST/DRV1/DRV0/R/R/WPS/ADP/ADS)
-                        apiResponse = _api.ReadSpecialData((byte)0x15, 1, 10, 0);
+                        apiResponse = _api.ReadSpecialData(0x15, 1, 10, 0);
                         Logger.Info(_api.CreateStringFromBuffer("Read - Status Register3: ", apiResponse.ResponseData));
                         StatusReg3 = apiResponse.ResponseData[0];
                     }
@@ -143,25 +143,25 @@ namespace AlgoWinW25.W25Q512Xx
         private void VerifyStatusRegister()
         {
             // Read Status Register 1 (BP2,BP1,BP0,TB,SEC,SRP0)
-            var apiResponse = _api.ReadSpecialData((byte)0x05, 1, 10, 0);
+            var apiResponse = _api.ReadSpecialData(0x05, 1, 10, 0);
             Logger.Info(_api.CreateStringFromBuffer("Status Register 1 value from device: ", apiResponse.ResponseData));
             // Only the read value is masked, so bits outside W25StatusRegisterMask never cause a
             // mismatch. For example, with mask 0xFC a read of 0x7F becomes 0x7C and matches a
             // configured 0x7C. The configured value is compared unmasked, so Validate must keep it
             // inside the mask or verify can never pass.
-            byte underTestReadValue = (byte)((int)apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[0]);
+            byte underTestReadValue = (byte)(apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[0]);
             if (StatusReg1 != underTestReadValue)
                 throw new ViperException(ErrorCodes.ValueDoNotMatch, $"Status Register1 - Bit:[7-0] - Expected:0x{StatusReg1:X} - Actual:0x{underTestReadValue:X} ");
             // Read Status Register 2 (SUS/CMP/LB3/LB2/LB1/R/QE/SRP1)
-            apiResponse = _api.ReadSpecialData((byte)0x35, 1, 10, 0);
+            apiResponse = _api.ReadSpecialData(0x35, 1, 10, 0);
             Logger.Info(_api.CreateStringFromBuffer("Status Register 2 value from device: ", apiResponse.ResponseData));
-            underTestReadValue = (byte)((int)apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[1]);
+            underTestReadValue = (byte)(apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[1]);
             if (StatusReg2 != underTestReadValue)
                 throw new ViperException(ErrorCodes.ValueDoNotMatch, $"Status Register2 - Bit:[15-8] - Expected:0x{StatusReg2:X} - Actual:0x{underTestReadValue:X} ");
             // Read Status Register 3 (HOLD_RST/DRV1/DRV0/R/R/WPS/ADP/ADS)
-            apiResponse = _api.ReadSpecialData((byte)0x15, 1, 10, 0);
+            apiResponse = _api.ReadSpecialData(0x15, 1, 10, 0);
             Logger.Info(_api.CreateStringFromBuffer("Status Register 3 value from device: ", apiResponse.ResponseData));
-            underTestReadValue = (byte)((int)apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[2]);
+            underTestReadValue = (byte)(apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[2]);
             if (StatusReg3 != underTestReadValue)
                 throw new ViperException(ErrorCodes.ValueDoNotMatch, $"Status Register3 - Bit:[23-16] - Expected:0x{StatusReg3:X} - Actual:0x{underTestReadValue:X} ");
         }
@@ -178,17 +178,17 @@ namespace AlgoWinW25.W25Q512Xx
                 var apiResponse = ReadRegisterWithDieAddress(0x05, dieAddress, "Status Register 1", true);
                 // The same masking rule applies as on a single die: only the device value is
                 // masked, not StatusReg1.
-                byte underTestReadValue = (byte)((int)apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[0]);
+                byte underTestReadValue = (byte)(apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[0]);
                 if (StatusReg1 != underTestReadValue)
                     throw new ViperException(ErrorCodes.ValueDoNotMatch, $"Status Register 1 on Die #{dieAddress} - Bit:[7-0] - Expected:0x{StatusReg1:X} - Actual:0x{underTestReadValue:X} ");
                 // Read Status Register 2 (SUS/CMP/LB3/LB2/LB1/R/QE/SRP1)
                 apiResponse = ReadRegisterWithDieAddress(0x35, dieAddress, "Status Register 2", true);
-                underTestReadValue = (byte)((int)apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[1]);
+                underTestReadValue = (byte)(apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[1]);
                 if (StatusReg2 != underTestReadValue)
                     throw new ViperException(ErrorCodes.ValueDoNotMatch, $"Status Register 2 on Die #{dieAddress} - Bit:[15-8] - Expected:0x{StatusReg2:X} - Actual:0x{underTestReadValue:X} ");
                 // Read Status Register 3 (HOLD_RST/DRV1/DRV0/R/R/WPS/ADP/ADS)
                 apiResponse = ReadRegisterWithDieAddress(0x15, dieAddress, "Status Register 3", true);
-                underTestReadValue = (byte)((int)apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[2]);
+                underTestReadValue = (byte)(apiResponse.ResponseData[0] & _parms.W25StatusRegisterMask[2]);
                 if (StatusReg3 != underTestReadValue)
                     throw new ViperException(ErrorCodes.ValueDoNotMatch, $"Status Register 3 on Die #{dieAddress} - Bit:[23-16] - Expected:0x{StatusReg3:X} - Actual:0x{underTestReadValue:X} ");
             }

@@ -115,7 +115,7 @@ namespace AlgoWinW25.W25QxxPW
             // Resource names ending in "&SKIP" are kept as written, so the filter entries must
             // match these exact strings.
             PinResourceFilter = new string[] { "EX1&SKIP","EX9","EX10","EX11","EX12", "EX18&SKIP" };
-            AlgoVersioning = (AlgoVersioning)new AlgoFoundation.AlgoVersioning("spi_V04");
+            AlgoVersioning = new AlgoFoundation.AlgoVersioning("spi_V04");
         }
 
         [Configurable]

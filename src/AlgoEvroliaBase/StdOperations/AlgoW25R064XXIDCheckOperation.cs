@@ -101,7 +101,7 @@ namespace AlgoEvroliaBase.StdOperations {
         throw new ViperExceptions.ViperException(ErrorCodes.IdMismatch,
                                                  "Device ID Error -  ChipId buffer is empty ");
       }
-      var dataIn = _api.ReadSpecialData((byte)0x9F, l, 10 /*msTimeout*/);
+      var dataIn = _api.ReadSpecialData(0x9F, l, 10 /*msTimeout*/);
       // The response is logged before the status check, so a failed read still shows what came
       // back.
       Logger.Info(_api.CreateStringFromBuffer("ID String: ", dataIn.ResponseData));
@@ -128,7 +128,7 @@ namespace AlgoEvroliaBase.StdOperations {
       }
       // Read one byte; bit 0 of it is tested as the 4-byte address mode flag. This read's status
       // is not checked, and index 0 needs at least one byte back.
-      dataIn = _api.ReadSpecialData((byte)0x15, 1, 10 /*msTimeout*/);
+      dataIn = _api.ReadSpecialData(0x15, 1, 10 /*msTimeout*/);
       // The exit command is sent only when the settings declare 4-byte support and the flag is
       // set. Otherwise the mode is left alone.
       if (_parms.Support4ByteAddressing && ((dataIn.ResponseData[0] & 0x1) == 0x01))
