@@ -332,7 +332,7 @@ namespace AlgoWinW25.W25Q512Xx
             }
             else if (type == ExecutionFlowType.TypeRead)
             {
-                Parameters.JobOperation = 0;
+                Parameters.JobOperation = JobOperation.Read;
                 // Queues the ID check a second time, after the one already queued at the start.
                 qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
                 if (enabledRegions != null && enabledRegions.Length > 0)

@@ -39,12 +39,12 @@ public class AlgoW25Q512XxDeviceSetup : IRun
     {
         // One status byte is read; bit 0 is tested as current 4-byte mode and bit 2 as the
         // individual block lock selection.
-        apiResponseDetails apiResponseDetails = _api.ReadSpecialData(21, 1u, 10u, 0);
+        apiResponseDetails apiResponseDetails = _api.ReadSpecialData(0x15, 1, 10, 0);
         if ((apiResponseDetails.ResponseData[0] & 1) == 1)
         {
             Logger.Info("Device in 4 byte address mode, exiting 4 byte address mode");
             // SendCommand returning true is treated as failure and stops the job.
-            if (_api.SendCommand(out var statusRegisterResponse, 233, 0u, 0u, 0))
+            if (_api.SendCommand(out var statusRegisterResponse, (byte)FsOpCodes.Exit4ByteAddress, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.DeviceIdNotMatched, $" Failed to exit 4 byte address mode - Status: {statusRegisterResponse:X}  ");
             }
@@ -54,7 +54,7 @@ public class AlgoW25Q512XxDeviceSetup : IRun
         if ((apiResponseDetails.ResponseData[0] & 4) == 4)
         {
             Logger.Info("Write Protection is selected clearing individual block protection");
-            if (_api.SendCommand(out var statusRegisterResponse2, 152, 0u, 0u, 0))
+            if (_api.SendCommand(out var statusRegisterResponse2, 0x98, 0, 0, 0))
             {
                 throw new ViperException(ErrorCodes.DeviceIdNotMatched, $" Failed to clear Individual Block Protection Bits - Status: {statusRegisterResponse2:X}  ");
             }

@@ -551,7 +551,7 @@ namespace AlgoWinW25.W25R064Xx
             // for 32 blocks.
             while (i < _parms.NumUserPages / 256)
             {
-                uint addr = i * 65536;
+                uint addr = i * blockSize;
                 _api.EraseDevice(params64KBlockEraseCommand, maxBlockEraseCount, blockSize, addr, blockSize);
                 // The result is waited on with a 20000 timeout for each 2 MB chunk. The first
                 // failure throws with that chunk's start address.
