@@ -344,7 +344,7 @@ namespace AlgoWinW25
     public enum Operation
     {
       Program = 0,
-      BlankCheck = 1
+      Verify = 1
     }
   }
 }

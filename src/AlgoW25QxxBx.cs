@@ -116,11 +116,11 @@ namespace AlgoWinW25
                 StatusRegisterCount = W25StatusRegisterDefault.Length
             };
 
-            IDictionary<string, string> data = new Dictionary<string, string>();
+            IDictionary<string, string> flashProperties = new Dictionary<string, string>();
             // 4194304 is 4 * 1024 * 1024 bytes, passed to the flash region under the key
             // MaxSubRangeSize.
-            data.Add("MaxSubRangeSize", "4194304");
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, data, FpgaApiV04, Parameters, readCmdSettings, readQuadCmdSettings, programCmdSettings);
+            flashProperties.Add("MaxSubRangeSize", "4194304");
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashProperties, FpgaApiV04, Parameters, readCmdSettings, readQuadCmdSettings, programCmdSettings);
             MemoryRegions.Add(FlashCrc32);
 
             if (SecurityRegisterEnabled)
@@ -130,16 +130,16 @@ namespace AlgoWinW25
 
                 // One dictionary instance is shared by all three security registers, so an entry
                 // added for one is seen by all.
-                IDictionary<string, string> data1 = new Dictionary<string, string>();
+                IDictionary<string, string> securityRegisterProperties = new Dictionary<string, string>();
                 // The last argument differs per register: 0x10, 0x20 and 0x30 for registers 1 to
                 // 3. The registers are otherwise built identically.
-                SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, data1, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x10);
+                SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x10);
                 MemoryRegions.Add(SecurityRegister1);
 
-                SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, data1, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x20);
+                SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x20);
                 MemoryRegions.Add(SecurityRegister2);
 
-                SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, data1, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x30);
+                SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x30);
                 MemoryRegions.Add(SecurityRegister3);
             }
 
@@ -289,18 +289,17 @@ namespace AlgoWinW25
                 }
                 else
                 {
-                    var exceptionString = "ConstructOperationQueue has been called without a region enabled.";
-                    throw new ViperException(ErrorCodes.InvalidConfiguration, exceptionString);
+                    throw new ViperException(ErrorCodes.InvalidConfiguration, "ConstructOperationQueue has been called without a region enabled.");
                 }
             }
 
-            foreach (var pro in PostRegionOperations)
+            foreach (var postRegionOperation in PostRegionOperations)
             {
                 // In the read flow, post-region operations run whether or not they
                 // are enabled.
-                if (pro.Enabled || type == ExecutionFlowType.TypeRead)
+                if (postRegionOperation.Enabled || type == ExecutionFlowType.TypeRead)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, pro));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, postRegionOperation));
                 }
             }
             return operationQueue;

@@ -103,10 +103,10 @@ namespace AlgoWinW25
 
             };
 
-            IDictionary<string, string> data = new Dictionary<string, string>();
+            IDictionary<string, string> flashProperties = new Dictionary<string, string>();
             // 4194304 bytes is 4 MiB, passed under the key MaxSubRangeSize.
-            data.Add("MaxSubRangeSize", "4194304");
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, data, FpgaApiV04, Parameters, readCmdSettings, readQuadCmdSettings, programCmdSettings);
+            flashProperties.Add("MaxSubRangeSize", "4194304");
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashProperties, FpgaApiV04, Parameters, readCmdSettings, readQuadCmdSettings, programCmdSettings);
             MemoryRegions.Add(FlashCrc32);
 
             if (SecurityRegisterEnabled)
@@ -116,14 +116,14 @@ namespace AlgoWinW25
 
                 // The three security registers share this dictionary and differ only by their last
                 // argument, 0x10, 0x20 or 0x30.
-                IDictionary<string, string> data1 = new Dictionary<string, string>();
-                SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, data1, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x10);
+                IDictionary<string, string> securityRegisterProperties = new Dictionary<string, string>();
+                SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x10);
                 MemoryRegions.Add(SecurityRegister1);
 
-                SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, data1, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x20);
+                SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x20);
                 MemoryRegions.Add(SecurityRegister2);
 
-                SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, data1, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x30);
+                SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, securityRegisterProperties, FpgaApiV04, Parameters, readSecurityCmdSettings, programSecurityCmdSettings, 0x30);
                 MemoryRegions.Add(SecurityRegister3);
             }
 
@@ -238,17 +238,16 @@ namespace AlgoWinW25
                 }
                 else
                 {
-                    var exceptionString = "ConstructOperationQueue has been called without a region enabled.";
-                    throw new ViperException(ErrorCodes.InvalidConfiguration, exceptionString);
+                    throw new ViperException(ErrorCodes.InvalidConfiguration, "ConstructOperationQueue has been called without a region enabled.");
                 }
             }
 
-            foreach (var pro in PostRegionOperations)
+            foreach (var postRegionOperation in PostRegionOperations)
             {
                 // In the read flow, post-region operations run even when disabled.
-                if (pro.Enabled || type == ExecutionFlowType.TypeRead)
+                if (postRegionOperation.Enabled || type == ExecutionFlowType.TypeRead)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, pro));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Execute, postRegionOperation));
                 }
             }
             return operationQueue;

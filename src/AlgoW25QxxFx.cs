@@ -106,15 +106,15 @@ namespace AlgoWinW25
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
 
-            SQspiCommandParameters QuadSpiRead = new SQspiCommandParameters("Fast Read Dual", 0x3B, 0x1, 0x1, 0x2, 0x03, 0x0, 0x8);
-            SQspiCommandParameters QuadSpi = new SQspiCommandParameters("Fast Read Quad", 0x6B, 0x1, 0x1, 0x4, 0x03, 0x0, 0x8);
+            SQspiCommandParameters DualSpiRead = new SQspiCommandParameters("Fast Read Dual", 0x3B, 0x1, 0x1, 0x2, 0x03, 0x0, 0x8);
+            SQspiCommandParameters QuadSpiRead = new SQspiCommandParameters("Fast Read Quad", 0x6B, 0x1, 0x1, 0x4, 0x03, 0x0, 0x8);
 
             // The same SQspiCommandParameters constructor is used both with eight values for reads
             // and with thirteen values for writes.
             SQspiCommandParameters QuadSpiPageProgramming = new SQspiCommandParameters("Page Programming Quad",0x32, 0x1, 0x1, 0x4, 0x3, 0x0, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
 
-            SQspiCommandParameters QuadSpiReadSecurityRegister = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 0x1, 0x1, 0x1, 0x03, 0x0, 0x8);
-            SQspiCommandParameters QuadSpiWriteInformationRow = new SQspiCommandParameters("Write Information Row", 0x42, 0x1, 0x1, 0x1, 0x03, 0x0, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
+            SQspiCommandParameters SpiReadSecurityRegister = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 0x1, 0x1, 0x1, 0x03, 0x0, 0x8);
+            SQspiCommandParameters SpiWriteInformationRow = new SQspiCommandParameters("Write Information Row", 0x42, 0x1, 0x1, 0x1, 0x03, 0x0, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
 
             Parameters = new AlgoW25AlgorithmSettings(this)
             {
@@ -143,7 +143,7 @@ namespace AlgoWinW25
             // 4194304 bytes is 4 MiB, twice the 2 MiB flash, so the whole array fits in one
             // sub-range.
             extParameters.Add("MaxSubRangeSize", "4194304");
-            FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, extParameters, FpgaApiV04, Parameters, QuadSpiRead, QuadSpi, QuadSpiPageProgramming);
+            FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, extParameters, FpgaApiV04, Parameters, DualSpiRead, QuadSpiRead, QuadSpiPageProgramming);
             MemoryRegions.Add(FlashCrc32);
 
             // A fresh dictionary keeps the MaxSubRangeSize entry from reaching the security
@@ -151,13 +151,13 @@ namespace AlgoWinW25
             extParameters = new Dictionary<string, string>(); // Clear externally defined params
             // Each security register region is one 256-byte page (OtpPageSize); the last argument
             // tells the three registers apart (0x10, 0x20, 0x30).
-            SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, extParameters, FpgaApiV04, Parameters, QuadSpiReadSecurityRegister, QuadSpiWriteInformationRow, 0x10);
+            SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, extParameters, FpgaApiV04, Parameters, SpiReadSecurityRegister, SpiWriteInformationRow, 0x10);
             MemoryRegions.Add(SecurityRegister1);
 
-            SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, extParameters, FpgaApiV04, Parameters, QuadSpiReadSecurityRegister, QuadSpiWriteInformationRow, 0x20);
+            SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, extParameters, FpgaApiV04, Parameters, SpiReadSecurityRegister, SpiWriteInformationRow, 0x20);
             MemoryRegions.Add(SecurityRegister2);
 
-            SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, extParameters, FpgaApiV04, Parameters, QuadSpiReadSecurityRegister, QuadSpiWriteInformationRow, 0x30);
+            SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, extParameters, FpgaApiV04, Parameters, SpiReadSecurityRegister, SpiWriteInformationRow, 0x30);
             MemoryRegions.Add(SecurityRegister3);
 
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
@@ -193,11 +193,11 @@ namespace AlgoWinW25
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             Queue<DriverOperation> operationQueue = new Queue<DriverOperation>();
-            int value = Convert.ToInt32(JobProcessEnum);
+            int jobProcess = Convert.ToInt32(JobProcessEnum);
 
             if (type == ExecutionFlowType.TypeProgramming)
             {
-                Parameters.JobOperation = ((value == (int)AlgoW25AlgorithmSettings.Operation.Program) ? JobOperation.Program : JobOperation.Verify);
+                Parameters.JobOperation = ((jobProcess == (int)AlgoW25AlgorithmSettings.Operation.Program) ? JobOperation.Program : JobOperation.Verify);
                 // The queue always opens with the ID check and unique ID read, so a job whose part
                 // answers with the wrong ID never reaches security register checks, erase or
                 // programming.
@@ -239,15 +239,15 @@ namespace AlgoWinW25
                 // post-region steps but programs and verifies nothing.
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
-                    switch (value)
+                    switch (jobProcess)
                     {
-                        // Program writes the regions and then verifies them; BlankCheck (job
+                        // Program writes the regions and then verifies them; Verify (job
                         // process 1) only verifies them.
                         case (int)AlgoW25AlgorithmSettings.Operation.Program:
                             operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case (int)AlgoW25AlgorithmSettings.Operation.BlankCheck:
+                        case (int)AlgoW25AlgorithmSettings.Operation.Verify:
                             operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         default:
@@ -273,11 +273,11 @@ namespace AlgoWinW25
                 }
             }
 
-            foreach (var opera in PostRegionOperations)
+            foreach (var postRegionOperation in PostRegionOperations)
             {
                 // In the read flow every post-region operation is queued even if
                 // disabled, so the status register step always runs there.
-                if (opera.Enabled || type == ExecutionFlowType.TypeRead) operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, opera, null));
+                if (postRegionOperation.Enabled || type == ExecutionFlowType.TypeRead) operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, postRegionOperation, null));
             }
 
             return operationQueue;

@@ -133,9 +133,9 @@ namespace AlgoWinW25
 			FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
 			// These parameters are required to create the flash region
-			SQspiCommandParameters fourLineReadDual = new SQspiCommandParameters(
+			SQspiCommandParameters fastReadDual = new SQspiCommandParameters(
 				"Fast Read Dual", 0x3b, 1, 1, 2, 3, 0, 8);
-			SQspiCommandParameters fourLineReadQuad = new SQspiCommandParameters(
+			SQspiCommandParameters fastReadQuad = new SQspiCommandParameters(
 				"Fast Read Quad", 0x6b, 1, 1, 4, 3, 0, 8);
 			SQspiCommandParameters quadPageProgramming = new SQspiCommandParameters(
 				"Page Programming Quad", 0x32, 1, 1, 4, 3, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
@@ -143,16 +143,16 @@ namespace AlgoWinW25
 			// replaced by their 4-byte-address opcodes with an address length of 4.
 			if (Support4ByteAddressing)
 			{
-				fourLineReadDual = new SQspiCommandParameters(
+				fastReadDual = new SQspiCommandParameters(
 					"Fast Read Dual", 0x3c, 1, 1, 2, 4, 0, 8);
-				fourLineReadQuad = new SQspiCommandParameters(
+				fastReadQuad = new SQspiCommandParameters(
 					"Fast Read Quad", 0x6c, 1, 1, 4, 4, 0, 8);
 				quadPageProgramming = new SQspiCommandParameters(
 						"Page Programming Quad", 0x34, 1, 1, 4, 4, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
 			}
 			SQspiCommandParameters r48ReadSecurityRegister = new SQspiCommandParameters(
 				"Read/Verify Security Register", 0x48, 1, 1, 1, 3, 0, 8);
-			SQspiCommandParameters r42Programmin = new SQspiCommandParameters(
+			SQspiCommandParameters r42ProgramSecurityRegister = new SQspiCommandParameters(
 				"Write Information Row", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
 			// The security register opcodes stay the same in both modes; only the address length
 			// changes from 3 to 4.
@@ -160,7 +160,7 @@ namespace AlgoWinW25
 			{
 				r48ReadSecurityRegister = new SQspiCommandParameters(
 				"Read/Verify Security Register", 0x48, 1, 1, 1, 4, 0, 8);
-				r42Programmin = new SQspiCommandParameters(
+				r42ProgramSecurityRegister = new SQspiCommandParameters(
 					"Write Information Row", 0x42, 1, 1, 1, 4, 0, 0, 5, 6, 0xfc, 0x00, 0xff);
 			}
 			// init Algo parameter
@@ -186,27 +186,27 @@ namespace AlgoWinW25
 				Support4ByteAddressing = Support4ByteAddressing
 			};
 			// The class to handle the PHD
-			IDictionary<string, string> _configDictionary = new Dictionary<string, string>();
+			IDictionary<string, string> configDictionary = new Dictionary<string, string>();
 
 			// 2097152 bytes is 2 MB, the largest sub-range handed to the flash CRC region at one
 			// time.
-			_configDictionary.Add("MaxSubRangeSize", "2097152");
+			configDictionary.Add("MaxSubRangeSize", "2097152");
 
-			FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, _configDictionary,
-				FpgaApiV04, Parameters, fourLineReadDual, fourLineReadQuad, quadPageProgramming);
+			FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, configDictionary,
+				FpgaApiV04, Parameters, fastReadDual, fastReadQuad, quadPageProgramming);
 			MemoryRegions.Add(FlashCrc32);
 
-			IDictionary<string, string> _securityConfigDictionary = new Dictionary<string, string>();
+			IDictionary<string, string> securityConfigDictionary = new Dictionary<string, string>();
 			// All three security registers share one config dictionary and one pair of commands.
 			// They differ only in the trailing value 0x10, 0x20 or 0x30.
-			SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1L, _securityConfigDictionary,
-				FpgaApiV04, Parameters, r48ReadSecurityRegister, r42Programmin, 0x10);
+			SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1L, securityConfigDictionary,
+				FpgaApiV04, Parameters, r48ReadSecurityRegister, r42ProgramSecurityRegister, 0x10);
 			MemoryRegions.Add(SecurityRegister1);
-			SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1L, _securityConfigDictionary,
-				FpgaApiV04, Parameters, r48ReadSecurityRegister, r42Programmin, 0x20);
+			SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1L, securityConfigDictionary,
+				FpgaApiV04, Parameters, r48ReadSecurityRegister, r42ProgramSecurityRegister, 0x20);
 			MemoryRegions.Add(SecurityRegister2);
-			SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1L, _securityConfigDictionary,
-				FpgaApiV04, Parameters, r48ReadSecurityRegister, r42Programmin, 0x30);
+			SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1L, securityConfigDictionary,
+				FpgaApiV04, Parameters, r48ReadSecurityRegister, r42ProgramSecurityRegister, 0x30);
 			MemoryRegions.Add(SecurityRegister3);
 
 			// POWER UP
@@ -290,7 +290,7 @@ namespace AlgoWinW25
 		////////////////////////////////////////////////////////////////////////
 		public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
 		{
-			Queue<DriverOperation> dQ = new Queue<DriverOperation>();
+			Queue<DriverOperation> operationQueue = new Queue<DriverOperation>();
 			// The operations below are chosen by index into PreRegionOperations. The indices
 			// depend on the order of the Add calls in Init: 0 ID check, 1 unique ID, 2 security
 			// protection check, 3 clear status, 4 read status, 5 clear flex blocks, 6 4-byte mode.
@@ -302,37 +302,37 @@ namespace AlgoWinW25
 				// jobP 0 selects Program. Any other value selects Verify, which skips
 				// the protection check, the status clear and the flex block clearing.
 				Parameters.JobOperation = (jobP == 0) ? JobOperation.Program : JobOperation.Verify;
-				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[0]));
-				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[1]));
-				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[4]));
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[0]));
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[1]));
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[4]));
 				// The 4-byte mode and flex block steps run only for parts with 32768 pages or
 				// more. This is the same threshold used for Support4ByteAddressing.
 				if (NumUserPages >= 32768)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[6]));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[6]));
 				}
 				if (Parameters.JobOperation == JobOperation.Program)
 				{
 					if (NumUserPages >= 32768)
 					{
-						dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[5]));
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[5]));
 					}
-					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[2]));
-					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[3]));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[2]));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[3]));
 				}
 				// bceP 4 runs smart erase blank check, erase and blank check. bceP 3 runs erase and
 				// blank check. bceP 1 runs erase only. bceP 2 runs blank check only.
 				if (bceP == 4) // Blank Check Erase
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
 				}
 				if (bceP == 4 || bceP == 3 || bceP == 1)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
 				}
 				if (bceP == 4 || bceP == 3 || bceP == 2)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 				}
 				// Program and verify are queued only when at least one region is enabled. jobP 0
 				// programs then verifies, jobP 1 only verifies, and other values add neither.
@@ -341,11 +341,11 @@ namespace AlgoWinW25
 					switch (jobP)
 					{
 						case 0:
-							dQ.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
-							dQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
+							operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+							operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 							break;
 						case 1:
-							dQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
+							operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 							break;
 					}
 				}
@@ -353,17 +353,17 @@ namespace AlgoWinW25
 			if (type == ExecutionFlowType.TypeRead)
 			{
 				Parameters.JobOperation = JobOperation.Read;
-				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[0]));
-				dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[1]));
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[0]));
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[1]));
 				if (NumUserPages >= 32768)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[6]));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, PreRegionOperations[6]));
 				}
 				// A read flow with no enabled region has nothing to read, so it fails instead
 				// of returning a queue with no region step.
 				if (enabledRegions != null && enabledRegions.Length > 0)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
 				}
 				else
                 {
@@ -376,10 +376,10 @@ namespace AlgoWinW25
 			{
 				if (run.Enabled || type == ExecutionFlowType.TypeRead)
 				{
-					dQ.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, run));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.RunSettingIndependant, run));
 				}
 			}
-			return dQ;
+			return operationQueue;
 		}
 
         //======================================================================
@@ -504,10 +504,10 @@ namespace AlgoWinW25
 
 			SQspiCommandParameters qSr2ReadCommand = new SQspiCommandParameters("Read Status Register 2", 0x35,
 				1, 0, 1, 0, 0, 0);
-			byte[] readSecurityRegister2;
+			byte[] readStatusRegister2;
 			// Status register 2 is read once before the loop, and its lock bits decide which
 			// security registers may still be erased.
-			_api.ReadDataFifo(qSr2ReadCommand, 0, 1, 1, out readSecurityRegister2);
+			_api.ReadDataFifo(qSr2ReadCommand, 0, 1, 1, out readStatusRegister2);
 
 			// Bits 3, 4 and 5 of status register 2 are checked in turn for security registers 1, 2
 			// and 3. The mask is shifted left once per register.
@@ -516,7 +516,7 @@ namespace AlgoWinW25
 			{
 				// A set bit means that register is locked. Locked registers are skipped rather
 				// than treated as an error.
-				if ((readSecurityRegister2[0] & bitPlace) == 0)
+				if ((readStatusRegister2[0] & bitPlace) == 0)
 				{
 					// 4 KBytes erase
 					uint startOffset = secRgsNo * (1 << 12);

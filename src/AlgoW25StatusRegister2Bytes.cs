@@ -103,10 +103,10 @@ namespace AlgoWinW25
                     {
                         // Both bytes go out in one 2-byte write, with StatusReg1 in the high byte
                         // and StatusReg2 in the low byte. For example, StatusReg1 = 0x1C and
-                        // StatusReg2 = 0x02 give responseVal = 0x1C02.
-                        uint responseVal = StatusReg2 + ((uint)StatusReg1 << 8);
+                        // StatusReg2 = 0x02 give registerValue = 0x1C02.
+                        uint registerValue = StatusReg2 + ((uint)StatusReg1 << 8);
                         SQspiCommandParameters cmd = new SQspiCommandParameters("Write Status Register1", 0x01, 0x1, 0x01, 0x1, 0x01);
-                        spiApiResponse result = _api.WriteRegister(cmd, responseVal, 2);
+                        spiApiResponse result = _api.WriteRegister(cmd, registerValue, 2);
 
                         if (result.Fail)
                             throw new ViperException(AlgoFoundation.ErrorCodes.StandardAlgoFail, $" Failed to write Status Register 1 & 2 - Status:0x{result.ResponseValue:X8} - {result.ResponseString}  ");

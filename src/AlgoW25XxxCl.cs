@@ -75,10 +75,10 @@ namespace AlgoWinW25
 
             const uint PAGE_PROGRAM_COMMAND = 0x2;
 
-            SQspiCommandParameters ReadCommand = new SQspiCommandParameters("Fast Read Dual", 0x3b, 0x01, 0x01, 0x02, 0x03, 0x00, 0x08);
+            SQspiCommandParameters readCommand = new SQspiCommandParameters("Fast Read Dual", 0x3b, 0x01, 0x01, 0x02, 0x03, 0x00, 0x08);
 
 
-            SQspiCommandParameters command = new SQspiCommandParameters("Page Programming", PAGE_PROGRAM_COMMAND, 0x01, 0x01, 0x01, 0x03, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
+            SQspiCommandParameters pageProgramCommand = new SQspiCommandParameters("Page Programming", PAGE_PROGRAM_COMMAND, 0x01, 0x01, 0x01, 0x03, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
 
             Parameters = new AlgoW25AlgorithmSettings(this)
             {
@@ -105,7 +105,7 @@ namespace AlgoWinW25
 
             // The same dual read command serves both read parameters, and page program is the
             // write command.
-            FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, opArgs, FpgaApiV04, Parameters, ReadCommand, ReadCommand, command);
+            FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, opArgs, FpgaApiV04, Parameters, readCommand, readCommand, pageProgramCommand);
             MemoryRegions.Add(FlashCrc32);
             #endregion
             PowerUp = new AlgoEvroliaBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);
@@ -121,9 +121,9 @@ namespace AlgoWinW25
         {
             // The unique ID is filled in by the ReadUniqueId pre-region operation, so this reports
             // it only after that operation has run.
-            var UniqueIdSortedList = new UniqueIdRecord<string>(FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId));
-            var security = new DeviceInfo();
-            return JsonConvert.SerializeObject(new DeviceInfoReport<UniqueIdRecord<string>, DeviceInfo>(UniqueIdSortedList, security));
+            var uniqueId = new UniqueIdRecord<string>(FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId));
+            var deviceInfo = new DeviceInfo();
+            return JsonConvert.SerializeObject(new DeviceInfoReport<UniqueIdRecord<string>, DeviceInfo>(uniqueId, deviceInfo));
         }
 
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)

@@ -336,10 +336,10 @@ namespace AlgoWinW25
                     uint addr = i * sectorSize;
                     _api.EraseDevice(com, numOfPagesToErase, sectorSize, addr, sectorSize);
                     // This waits up to 20000 for the device status after each erase call.
-                    spiApiResponse loop = _api.EndVerifyData(20000);  // wait for status
-                    if (loop.Fail)
+                    spiApiResponse eraseResponse = _api.EndVerifyData(20000);  // wait for status
+                    if (eraseResponse.Fail)
                         throw new ViperException(ErrorCodes.DevErase,
-                            string.Format(" {0} at address 0x{1:X} - status 0x{2:X8} ", loop.ResponseString, addr, loop.ResponseValue));
+                            string.Format(" {0} at address 0x{1:X} - status 0x{2:X8} ", eraseResponse.ResponseString, addr, eraseResponse.ResponseValue));
                 }
             }
             else // larger than 256 pages
@@ -365,10 +365,10 @@ namespace AlgoWinW25
                 {
                     uint addr = i * blockSize;
                     _api.EraseDevice(com, numOfPagesToErase, blockSize, addr, blockSize);
-                    spiApiResponse loop = _api.EndVerifyData(20000);  // wait for status
-                    if (loop.Fail)
+                    spiApiResponse eraseResponse = _api.EndVerifyData(20000);  // wait for status
+                    if (eraseResponse.Fail)
                         throw new ViperException(ErrorCodes.DevErase,
-                            string.Format(" {0} at address 0x{1:X} ", loop.ResponseString, addr));
+                            string.Format(" {0} at address 0x{1:X} ", eraseResponse.ResponseString, addr));
                 }
             }
 
@@ -394,10 +394,10 @@ namespace AlgoWinW25
                         // 0x3000. Page 0 is never erased here.
                         uint addr = i * securityPageSize;
                         _api.EraseDevice(com, 1, securityPageSize, addr, securityPageSize);
-                        spiApiResponse loop = _api.EndVerifyData(20000);  // wait for status
-                        if (loop.Fail)
+                        spiApiResponse eraseResponse = _api.EndVerifyData(20000);  // wait for status
+                        if (eraseResponse.Fail)
                             throw new ViperException(ErrorCodes.DevErase,
-                                string.Format(" {0} at address 0x{1:X} ", loop.ResponseString, addr));
+                                string.Format(" {0} at address 0x{1:X} ", eraseResponse.ResponseString, addr));
                     }
 
                     lockDown = (byte)(lockDown << 1);
@@ -944,21 +944,21 @@ namespace AlgoWinW25
                 // The failure text is split on commas. Only pieces containing ERROR are used, and
                 // in each of those, any colon-separated part containing 0x has its last word
                 // parsed as hex after the final x.
-                var failed = endResponse.ResponseString.Split(',');
-                foreach (var f in failed)
+                var pieces = endResponse.ResponseString.Split(',');
+                foreach (var piece in pieces)
                 {
-                    if (f.IndexOf("ERROR") >= 0)
+                    if (piece.IndexOf("ERROR") >= 0)
                     {
-                        var f2 = f.Split(":");
-                        foreach (var f3 in f2)
+                        var fields = piece.Split(":");
+                        foreach (var field in fields)
                         {
-                            if (f3.IndexOf("0x") >= 0)
+                            if (field.IndexOf("0x") >= 0)
                             {
-                                var f4 = f3.Split(" ");
-                                var f5 = f4[f4.Length - 1].Split('x');
+                                var words = field.Split(" ");
+                                var hexParts = words[words.Length - 1].Split('x');
                                 // Only the low byte of the parsed address is kept, as an offset
                                 // within a page.
-                                uint offset = UInt32.Parse(f5[f5.Length - 1], System.Globalization.NumberStyles.HexNumber) & 0xFF;
+                                uint offset = UInt32.Parse(hexParts[hexParts.Length - 1], System.Globalization.NumberStyles.HexNumber) & 0xFF;
                                 // On failure, the count is advanced only by this partial figure
                                 // and then the exception is thrown, so the slice length added
                                 // below is never reached.

@@ -155,17 +155,17 @@ namespace AlgoWinW25.W25Q512Xx
             SQspiCommandParameters readCmdParms = new SQspiCommandParameters("Fast Read Dual", 0x3C,
                 1, 1, 2, 4, 0, 8);
 
-            SQspiCommandParameters secondReadCmdParms = new SQspiCommandParameters("Fast Read Quad", 0x6C,
+            SQspiCommandParameters quadReadCmdParms = new SQspiCommandParameters("Fast Read Quad", 0x6C,
                 1, 1, 4, 4, 0, 8);
 
             SQspiCommandParameters writeCmdParms = new SQspiCommandParameters("Page Programming Quad", 0x34,
                 1, 1, 4, 4, 0,
                 0, 5, 6, 0xFC, 0x0, 0xFF);
 
-            SQspiCommandParameters secondReadCommand = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 1,
+            SQspiCommandParameters securityRegisterReadCommand = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 1,
                 1, 1, 3, 0, 8);
 
-            SQspiCommandParameters secondWriteCommand = new SQspiCommandParameters("Write Information Row", 0x42, 1,
+            SQspiCommandParameters securityRegisterWriteCommand = new SQspiCommandParameters("Write Information Row", 0x42, 1,
                 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x0, 0xFF);
 
             // Built after the constructor has run, so it copies the final page count, timeouts and
@@ -193,26 +193,26 @@ namespace AlgoWinW25.W25Q512Xx
                 NumberOfDies = NumberOfDies,
             };
 
-            IDictionary<string, string> md = new Dictionary<string, string>();
+            IDictionary<string, string> flashProperties = new Dictionary<string, string>();
             // 4194304 bytes is 16384 pages of 256 bytes, an eighth of the flash.
-            md.Add("MaxSubRangeSize", "4194304");
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, md, FpgaApiV04, Parameters, readCmdParms,
-                secondReadCmdParms, writeCmdParms);
+            flashProperties.Add("MaxSubRangeSize", "4194304");
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashProperties, FpgaApiV04, Parameters, readCmdParms,
+                quadReadCmdParms, writeCmdParms);
             MemoryRegions.Add(FlashCrc32);
 
             // The three security registers share one metadata dictionary and one command pair,
             // differing only in the address byte 0x10, 0x20, 0x30.
-            IDictionary<string, string> md4 = new Dictionary<string, string>();
-            SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, md4, FpgaApiV04, Parameters,
-                secondReadCommand, secondWriteCommand, 0x10);
+            IDictionary<string, string> securityRegisterProperties = new Dictionary<string, string>();
+            SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, securityRegisterProperties, FpgaApiV04, Parameters,
+                securityRegisterReadCommand, securityRegisterWriteCommand, 0x10);
             MemoryRegions.Add(SecurityRegister1);
 
-            SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, md4, FpgaApiV04, Parameters,
-                secondReadCommand, secondWriteCommand, 0x20);
+            SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, securityRegisterProperties, FpgaApiV04, Parameters,
+                securityRegisterReadCommand, securityRegisterWriteCommand, 0x20);
             MemoryRegions.Add(SecurityRegister2);
 
-            SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, md4, FpgaApiV04, Parameters,
-                secondReadCommand, secondWriteCommand, 0x30);
+            SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, securityRegisterProperties, FpgaApiV04, Parameters,
+                securityRegisterReadCommand, securityRegisterWriteCommand, 0x30);
             MemoryRegions.Add(SecurityRegister3);
             
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
@@ -264,20 +264,20 @@ namespace AlgoWinW25.W25Q512Xx
         /// </summary>
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
-            Queue<DriverOperation> qe = new Queue<DriverOperation>();
+            Queue<DriverOperation> queue = new Queue<DriverOperation>();
 
             // 0 means program and verify, 1 verify only; other values queue no program or verify
             // steps.
             int operationIndex = Convert.ToInt32(JobProcessEnum);
 
             // powerup/init, setup, printid, optional unique id, verify power up register (optional verify in erase)
-            qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
-            qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
+            queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
+            queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
 
             // see all implementations, except for read
             if (type == ExecutionFlowType.TypeProgramming)
             {
-                qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2]));
                 // Set before the post-region operations run, which can read the job type from
                 // Parameters.
                 Parameters.JobOperation = ((operationIndex == 0) ? JobOperation.Program : JobOperation.Verify);
@@ -285,8 +285,8 @@ namespace AlgoWinW25.W25Q512Xx
                 // security register protection and status register clearing are skipped under verify-only
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3]));
-                    qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4]));
                 }
                 // 1 erase, 2 blank check, 3 both, 4 smart erase blank check plus both; any other
                 // value skips blank check and erase.
@@ -295,19 +295,19 @@ namespace AlgoWinW25.W25Q512Xx
                 // see erase
                 if (operationBce == 4)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.SmartEraseBlankCheck, null, enabledRegions));
                 }
                 
                 // see blank-check, erase and blank/erase
                 if (operationBce == 4 || operationBce == 3 || operationBce == 1)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, EraseOperation));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, EraseOperation));
                 }
                 
                 // see erase, program
                 if (operationBce == 4 || operationBce == 3 || operationBce == 2)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // With no regions the job ends after blank check and erase, and no exception is
@@ -318,14 +318,14 @@ namespace AlgoWinW25.W25Q512Xx
                         // program and verify
                         case 0:
                         {
-                            qe.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
-                            qe.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         }
                         // see verify and verify-only
                         case 1:
                         {
-                            qe.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         }
                     }
@@ -334,10 +334,10 @@ namespace AlgoWinW25.W25Q512Xx
             {
                 Parameters.JobOperation = JobOperation.Read;
                 // Queues the ID check a second time, after the one already queued at the start.
-                qe.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    qe.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -350,10 +350,10 @@ namespace AlgoWinW25.W25Q512Xx
             {
                 // Post-region operations always run for read jobs, even when disabled.
                 if (regionOperation.Enabled || type == ExecutionFlowType.TypeRead)
-                    qe.Enqueue(new DriverOperation(DriverOperationType.Run, regionOperation));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, regionOperation));
             }
 
-            return qe;
+            return queue;
         }
 
         public override bool Validate(ref Collection<DriverValidationError> errors)

@@ -39,8 +39,8 @@ public class AlgoW25Q512XxDeviceSetup : IRun
     {
         // One status byte is read; bit 0 is tested as current 4-byte mode and bit 2 as the
         // individual block lock selection.
-        apiResponseDetails apiResponseDetails = _api.ReadSpecialData(0x15, 1, 10, 0);
-        if ((apiResponseDetails.ResponseData[0] & 1) == 1)
+        apiResponseDetails readResponse = _api.ReadSpecialData(0x15, 1, 10, 0);
+        if ((readResponse.ResponseData[0] & 1) == 1)
         {
             Logger.Info("Device in 4 byte address mode, exiting 4 byte address mode");
             // SendCommand returning true is treated as failure and stops the job.
@@ -51,7 +51,7 @@ public class AlgoW25Q512XxDeviceSetup : IRun
         }
         // Both bits are checked from the same read, so exiting address mode does not change what
         // this test sees.
-        if ((apiResponseDetails.ResponseData[0] & 4) == 4)
+        if ((readResponse.ResponseData[0] & 4) == 4)
         {
             Logger.Info("Write Protection is selected clearing individual block protection");
             if (_api.SendCommand(out var statusRegisterResponse2, 0x98, 0, 0, 0))

@@ -51,41 +51,41 @@ public class AlgoW25Q512XxErase : IRun
     /// </summary>
     public void Run()
     {
-        uint blockEraseNumberOfDwords = 32;
+        uint blockEraseCount = 32;
         SQspiCommandParameters blockEraseCommand = new SQspiCommandParameters("Block Erase Command - 64K", 0xDC, 1, 1, 1, 4, 0, 0, 5, 6, 0xFFFFFFFE, 0, uint.MaxValue);
         // NumUserPages / 256 counts 64KB blocks; the loop advances 32 blocks per call, so 131072
         // pages give 512 blocks in 16 calls.
-        for (uint i = 0; i < _parms.NumUserPages / 256; i += blockEraseNumberOfDwords)
+        for (uint i = 0; i < _parms.NumUserPages / 256; i += blockEraseCount)
         {
             // Byte offset of the first block in the batch: i = 32 gives 0x200000.
-            uint blockEraseRamOffset = i * 65536;
-            _api.EraseDevice(blockEraseCommand, blockEraseNumberOfDwords, 65536, blockEraseRamOffset, 65536);
+            uint blockEraseAddress = i * 65536;
+            _api.EraseDevice(blockEraseCommand, blockEraseCount, 65536, blockEraseAddress, 65536);
             // Each batch must finish within 20 seconds before the next starts; a failure stops
             // with the address of that batch.
-            spiApiResponse statusRegisterResponse = _api.EndVerifyData(20000);
-            if (statusRegisterResponse.Fail)
+            spiApiResponse eraseResponse = _api.EndVerifyData(20000);
+            if (eraseResponse.Fail)
             {
-                throw new ViperException(ErrorCodes.VerifyDataFailed, $" {statusRegisterResponse.ResponseString} at address 0x{blockEraseRamOffset:X} ");
+                throw new ViperException(ErrorCodes.VerifyDataFailed, $" {eraseResponse.ResponseString} at address 0x{blockEraseAddress:X} ");
             }
         }
         if (_parms.SecurityRegisterEnabled)
         {
             SQspiCommandParameters blockEraseSecureCommand = new SQspiCommandParameters("Erase Security Register", 0x44, 1, 1, 1, 3, 0, 0, 5, 6, 0xFFFFFFFE, 0, uint.MaxValue);
-            apiResponseDetails apiResponseDetails = _api.ReadSpecialData((byte)FsOpCodes.ReadStatusRegister2, 1, 10, 0);
+            apiResponseDetails readResponse = _api.ReadSpecialData((byte)FsOpCodes.ReadStatusRegister2, 1, 10, 0);
             // Bits 3, 4 and 5 of the read byte are tested for registers 1 to 3; a set bit skips
             // the erase.
             byte mask = 0x8;
             for (uint j = 1; j < 4; j++)
             {
-                if ((apiResponseDetails.ResponseData[0] & mask) == 0)
+                if ((readResponse.ResponseData[0] & mask) == 0)
                 {
                     // Register j is erased at j * 4096, so 0x1000, 0x2000 and 0x3000.
                     uint securityRegisterAddress = j * 4096;
                     _api.EraseDevice(blockEraseSecureCommand, 1, 4096, securityRegisterAddress, 4096);
-                    spiApiResponse statusRegisterResponse2 = _api.EndVerifyData(20000);
-                    if (statusRegisterResponse2.Fail)
+                    spiApiResponse eraseResponse = _api.EndVerifyData(20000);
+                    if (eraseResponse.Fail)
                     {
-                        throw new ViperException(ErrorCodes.VerifyDataFailed, $" {statusRegisterResponse2.ResponseString} at address 0x{securityRegisterAddress:X} ");
+                        throw new ViperException(ErrorCodes.VerifyDataFailed, $" {eraseResponse.ResponseString} at address 0x{securityRegisterAddress:X} ");
                     }
                 }
                 mask <<= 1;

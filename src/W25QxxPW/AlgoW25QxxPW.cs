@@ -131,26 +131,26 @@ namespace AlgoWinW25.W25QxxPW
             FpgaApiV04 = this.FpgaApi as AlgoFpgaApiv04;
             // The default commands use a 3-byte address. The two reads use 8 dummy cycles, and the
             // quad program sends data on 4 lines.
-            SQspiCommandParameters sQspiCommandParametersB = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
-            SQspiCommandParameters sQspiCommandParametersQ = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
-            SQspiCommandParameters sQspiCommandParametersP = new SQspiCommandParameters("Page Programming Quad", 0x32, 1, 1, 4, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+            SQspiCommandParameters fastReadDualCmdParams = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
+            SQspiCommandParameters fastReadQuadCmdParams = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
+            SQspiCommandParameters pageProgramQuadCmdParams = new SQspiCommandParameters("Page Programming Quad", 0x32, 1, 1, 4, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
             // For 4-byte parts the read and program opcodes change as well as the address length.
             // The security register opcodes stay the same and only the address length changes.
             if (Support4ByteAddressing)
             {
-                sQspiCommandParametersB = new SQspiCommandParameters("Fast Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
-                sQspiCommandParametersQ = new SQspiCommandParameters("Fast Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
-                sQspiCommandParametersP = new SQspiCommandParameters("Page Programming Quad", 0x34, 1, 1, 4, 4, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+                fastReadDualCmdParams = new SQspiCommandParameters("Fast Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
+                fastReadQuadCmdParams = new SQspiCommandParameters("Fast Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
+                pageProgramQuadCmdParams = new SQspiCommandParameters("Page Programming Quad", 0x34, 1, 1, 4, 4, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
             }
 
-            SQspiCommandParameters sQspiCommandParametersSr = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 1, 1, 1, 3, 0, 8);
-            SQspiCommandParameters sQspiCommandParametersSw = new SQspiCommandParameters("Write Information Row", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+            SQspiCommandParameters readSecurityRegCmdParams = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 1, 1, 1, 3, 0, 8);
+            SQspiCommandParameters writeInformationRowCmdParams = new SQspiCommandParameters("Write Information Row", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
             if (Support4ByteAddressing)
             {
-                sQspiCommandParametersSr = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 1, 1, 1, 4, 0, 8);
-                sQspiCommandParametersSw = new SQspiCommandParameters("Write Information Row", 0x42, 1, 1, 1, 4, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+                readSecurityRegCmdParams = new SQspiCommandParameters("Read/Verify Security Register", 0x48, 1, 1, 1, 4, 0, 8);
+                writeInformationRowCmdParams = new SQspiCommandParameters("Write Information Row", 0x42, 1, 1, 1, 4, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
             }
 
             Parameters = new AlgoW25AlgorithmSettings(this)
@@ -177,23 +177,23 @@ namespace AlgoWinW25.W25QxxPW
         W25CheckFactorySfdpBit = W25CheckFactorySfdpBit,
     };
 
-        IDictionary<string, string> parameters = new Dictionary<string, string>();
+        IDictionary<string, string> regionProperties = new Dictionary<string, string>();
         // Caps each flash sub-range at 2097152 bytes (2 MiB), so the 8 MiB array is handled in at
         // least four pieces.
-        parameters.Add("MaxSubRangeSize", "2097152");
-            this.FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, parameters, FpgaApiV04, Parameters, sQspiCommandParametersB, sQspiCommandParametersQ, sQspiCommandParametersP);
+        regionProperties.Add("MaxSubRangeSize", "2097152");
+            this.FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, regionProperties, FpgaApiV04, Parameters, fastReadDualCmdParams, fastReadQuadCmdParams, pageProgramQuadCmdParams);
             this.MemoryRegions.Add(this.FlashCrc32);
 
             // The three security registers share one empty parameter dictionary. Each register is
             // told apart only by its last argument (0x10, 0x20, 0x30).
-            parameters = new Dictionary<string, string>();
-            SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, parameters, FpgaApiV04, Parameters, sQspiCommandParametersSr, sQspiCommandParametersSw, 0x10);
+            regionProperties = new Dictionary<string, string>();
+            SecurityRegister1 = new AlgoW25SecurityRegister("Security Register 1", 1, regionProperties, FpgaApiV04, Parameters, readSecurityRegCmdParams, writeInformationRowCmdParams, 0x10);
             this.MemoryRegions.Add(SecurityRegister1);
 
-            SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, parameters, FpgaApiV04, Parameters, sQspiCommandParametersSr, sQspiCommandParametersSw, 0x20);
+            SecurityRegister2 = new AlgoW25SecurityRegister("Security Register 2", 1, regionProperties, FpgaApiV04, Parameters, readSecurityRegCmdParams, writeInformationRowCmdParams, 0x20);
             this.MemoryRegions.Add(SecurityRegister2);
 
-            SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, parameters, FpgaApiV04, Parameters, sQspiCommandParametersSr, sQspiCommandParametersSw, 0x30);
+            SecurityRegister3 = new AlgoW25SecurityRegister("Security Register 3", 1, regionProperties, FpgaApiV04, Parameters, readSecurityRegCmdParams, writeInformationRowCmdParams, 0x30);
             this.MemoryRegions.Add(SecurityRegister3);
 
             this.PowerUp = new AlgoEvroliaBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);

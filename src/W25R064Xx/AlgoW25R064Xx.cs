@@ -331,10 +331,8 @@ namespace AlgoWinW25.W25R064Xx
                 // Do not use write or table since we are performing a read of the device
                 Parameters.JobOperation = JobOperation.Read;
 
-                // Plan
                 queue.Enqueue(new DriverOperation(DriverOperationType.NonArrayOperation, PreRegionOperations[0], null));		// ID Check
 
-                // Get
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     // Read Flash
@@ -436,12 +434,12 @@ namespace AlgoWinW25.W25R064Xx
 			{
 				Logger.Info("Write Protection is selected clearing individual block protection");
 				// Unlock all the write protections
-                uint oStatus;
-				// The call returning true is treated as failure, and oStatus goes into the
+                uint status;
+				// The call returning true is treated as failure, and status goes into the
 				// message.
-				if (_api.SendCommand(out oStatus, 0x98, 0, 0, 0))
+				if (_api.SendCommand(out status, 0x98, 0, 0, 0))
 				{
-					throw new ViperException(ErrorCodes.VerificationError, string.Format(" Failed to clear Individual Block Protection Bits - Status: {0:X}  ", oStatus));
+					throw new ViperException(ErrorCodes.VerificationError, string.Format(" Failed to clear Individual Block Protection Bits - Status: {0:X}  ", status));
 				}
 			}
         }

@@ -94,14 +94,14 @@ namespace AlgoEvroliaBase.StdOperations {
       _api.ResetCommandInterface();
       // The expected ID length sets how many bytes are read back, so a 3-byte ChipId reads 3
       // bytes.
-      var l = (uint)_parms.ChipId.Length;
+      var idLength = (uint)_parms.ChipId.Length;
       // An empty ChipId would read nothing and SequenceEqual would match, so it is rejected first.
-      if (l == 0)
+      if (idLength == 0)
       {
         throw new ViperExceptions.ViperException(ErrorCodes.IdMismatch,
                                                  "Device ID Error -  ChipId buffer is empty ");
       }
-      var dataIn = _api.ReadSpecialData(0x9F, l, 10 /*msTimeout*/);
+      var dataIn = _api.ReadSpecialData(0x9F, idLength, 10 /*msTimeout*/);
       // The response is logged before the status check, so a failed read still shows what came
       // back.
       Logger.Info(_api.CreateStringFromBuffer("ID String: ", dataIn.ResponseData));
@@ -111,7 +111,7 @@ namespace AlgoEvroliaBase.StdOperations {
       }
       // The length is checked before the compare so the error can report a short or long reply on
       // its own.
-      if (dataIn.ResponseData.Length != l)
+      if (dataIn.ResponseData.Length != idLength)
       {
         throw new ViperExceptions.ViperException(
           ErrorCodes.IdMismatch,
