@@ -67,7 +67,7 @@ namespace AlgoWinW25
         { 0xFC /* SRP1 SEC TB BP2 BP1 BP0 WEL BUSY */, 0x7B /* nR WPS CMP  LB3 LB2 LB1 nR   SUS */,
           0xE4 /* nR CHIP_PEN PIO0_nCE_LVL nR nR nR nR nR */
         };  // only used for WPROT and heater
-      base.IoVoltage = VoltageLevel.VoltagelevelV3p30;
+      base.IoVoltage = VoltageLevel.V3_3;
 
       // This will display in header and be stored in the ephemeral.  It needs to match what is read from the chip as ID.
       base.ChipId = new byte[] { 0xEF, 0x30, 0x11 };
@@ -80,7 +80,7 @@ namespace AlgoWinW25
 
       base.InitTimeoutMs = 3000;
       base.BusyTimeoutMs = 500;
-      base.ClockSpeed = ClockFrequency.ClockFrequency20MHz;
+      base.ClockSpeed = ClockFrequency.MHz20;
       base.FootNotes += "\r\nStatus Register:" +
           "\r\n  Bit        Name                            Settings:    " +
           "\r\n   7         Status Register Write Enable    0: Enabled(Default), 1: Disabled" +

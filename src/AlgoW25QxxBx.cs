@@ -48,14 +48,14 @@ namespace AlgoWinW25
             // Per-byte mask for status registers 1 and 2. It is handed to the operations through
             // Parameters, and its length must match W25StatusRegisterDefault.
             W25StatusRegisterMask = new byte[2] { 252, 122 };
-            IoVoltage = VoltageLevel.Vcc3p3;
+            IoVoltage = VoltageLevel.V3_3;
             ChipId = new byte[3] { 0xef, 0x40, 0x18 };
             // Must stay after DeviceId, Version, AlgoTypeVersion and AlgoFlavor are assigned,
             // because the id is computed from their current values.
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.Mhz33p3;
+            ClockSpeed = ClockFrequency.MHz33p3;
             FootNotes = "Register definition: ";
             FootNotes += "\r\nStatus Register 1: S7 - S0\r\n  Bit        Name                            Settings:    \r\n   7         Status Register Protect 0       0: Disabled(Default), 1: Enabled\r\n   6         Sector Protect                  0: 64k Sectors, 1: 4k Sectors\r\n   5         Tob/Bottom Protection           0: TOP, 1: BOTTOM\r\n  4-2        Block Protection Bits[2:0]      See Protected Area table";
             // Depends on SecurityRegisterEnabled being set above. Moving that assignment below

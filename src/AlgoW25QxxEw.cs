@@ -46,14 +46,14 @@ namespace AlgoWinW25
             W25StatusRegisterMask = new byte[2] { 252, 122 };
             // Both I/O voltage and the chip id differ from the 128 Mbit variant; the id check
             // compares against ChipId.
-            IoVoltage = VoltageLevel.Vcc1p8;
+            IoVoltage = VoltageLevel.V1_8;
             ChipId = new byte[3] { 0xef, 0x60, 0x13 };
             // Must follow the DeviceId, Version, AlgoTypeVersion and AlgoFlavor assignments,
             // because it reads their values.
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.Mhz33p3;
+            ClockSpeed = ClockFrequency.MHz33p3;
             FootNotes = "Register definition: ";
             FootNotes += "\r\nStatus Register 1: S7 - S0\r\n  Bit        Name                            Settings:    \r\n   7         Status Register Protect         0: Disabled(Default), 1: Enabled\r\n   6         Sector Protect                  0: 64k Sectors, 1: 4k Sectors\r\n   5         Tob/Bottom Protection           0: TOP, 1: BOTTOM\r\n  4-2        Block Protection Bits[2:0]      See Protected Area table" +
                 "\r\n\r\nStatus Register 2: S15 - S8\r\n  Bit        Name                            Settings:    \r\n   15        Suspend Status - read only \r\n   14        Complement Protect              0: non-reversed, 1: reversed \r\n 13-11       Secutiy Register Lock Bits 3-1  0: Unlocked, 1: Locked (OTP)\r\n   9         Quad Enable                     0: Disabled, 1: Enabled\r\n   8         Status Register Lock - volatile";

@@ -48,7 +48,7 @@ namespace AlgoWinW25
         	// Must stay the same length as W25StatusRegisterDefault, one mask byte per status
         	// register.
         	W25StatusRegisterMask    = new Byte[] { 0xFC, 0x7A, 0xE4 };
-	        IoVoltage = VoltageLevel.V18;
+	        IoVoltage = VoltageLevel.V1_8;
 	        ChipId = new Byte[] { 0xEF, 0x60, 0x15 };
 	        // Must follow the DeviceId, Version, AlgoTypeVersion and AlgoFlavor assignments above,
 	        // since it is computed from them.

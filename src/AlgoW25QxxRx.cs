@@ -62,7 +62,7 @@ namespace AlgoWinW25
 			// is 8 MB or more. This part has 65536 pages, so it is always on here.
 			Support4ByteAddressing = NumUserPages >= 32768L;
 			DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
-			IoVoltage = VoltageLevel.LEVEL_3P3V;
+			IoVoltage = VoltageLevel.V3_3;
 			InitTimeoutMs = 3000;
 			BusyTimeoutMs = 500;
 			ClockSpeed = (ClockFrequency)9;

@@ -34,14 +34,14 @@ namespace AlgoWinW25
             StatusRegisterMask = 0xBC;
             // This selects which footnote table is built below and must match StatusRegisterMask.
             BpBits = 3;
-            IoVoltage = VoltageLevel.v3_30;
+            IoVoltage = VoltageLevel.V3_3;
             ChipId = new byte[] { 0xEF, 0x30, 0x13 };
             // The ID comes from DeviceId, Version, AlgoTypeVersion and AlgoFlavor, so set those
             // first and change it whenever any of them changes.
             DriverId = (byte)CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.v6_00;
+            ClockSpeed = ClockFrequency.MHz6;
             FootNotes = "Register definition: ";
             // Only BP widths of 2 and 3 add a register table; any other value leaves only the
             // heading.

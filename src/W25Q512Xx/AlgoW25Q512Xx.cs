@@ -67,7 +67,7 @@ namespace AlgoWinW25.W25Q512Xx
             InitTimeoutMs = 3000; // Nothing special, just a low number
             BusyTimeoutMs = 500; // Low number necessary to overcome reading 20ms or so during program and erase operations
 
-            ClockSpeed = ClockFrequency.KHZ1000; // 1 MHz nice slow clock
+            ClockSpeed = ClockFrequency.MHz1; // 1 MHz nice slow clock
 
             // Foot note details
             FootNotes = "Register definition: ";

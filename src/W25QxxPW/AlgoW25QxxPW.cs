@@ -43,10 +43,10 @@ namespace AlgoWinW25.W25QxxPW
             Support4ByteAddressing = (NumUserPages >= 131072);
 
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
-            IoVoltage = VoltageLevel._1_8;
+            IoVoltage = VoltageLevel.V1_8;
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency._25_00;
+            ClockSpeed = ClockFrequency.MHz25;
 
             FootNotes = "Register definition: ";
 

@@ -41,18 +41,12 @@ namespace AlgoFoundation
     }
 
     /// <summary>
-    /// I/O voltage of the socket. The algorithms name the same level in several ways.
+    /// I/O voltage of the socket, in mV.
     /// </summary>
     public enum VoltageLevel
     {
-        V18 = 1800,
-        Vcc1p8 = V18,
-        _1_8 = V18,
-        V3_3 = 3300,
-        Vcc3p3 = V3_3,
-        VoltagelevelV3p30 = V3_3,
-        LEVEL_3P3V = V3_3,
-        v3_30 = V3_3
+        V1_8 = 1800,
+        V3_3 = 3300
     }
 
     /// <summary>
@@ -60,12 +54,12 @@ namespace AlgoFoundation
     /// </summary>
     public enum ClockFrequency
     {
-        KHZ1000 = 1000,
-        v6_00 = 6000,
-        ClockFrequency20MHz = 20000,
+        MHz1 = 1000,
+        MHz6 = 6000,
+        MHz20 = 20000,
         MHz24 = 24000,
-        _25_00 = 25000,
-        Mhz33p3 = 33300
+        MHz25 = 25000,
+        MHz33p3 = 33300
     }
 
     public class AlgoVersioning
