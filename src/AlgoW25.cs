@@ -6,8 +6,6 @@ using AlgoApi;
 using AlgoEvroliaBase;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
-using AlgoWinW25;
-using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;

@@ -6,14 +6,12 @@
 
 using AlgoApi;
 using AlgoBase;
-using AlgoEvroliaBase;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using ViperExceptions;
 
 namespace AlgoWinW25

@@ -5,10 +5,8 @@ using AlgoApi;
 using AlgoFoundation;
 using AlgoEvroliaBase.StdOperations;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Logger;
 using Newtonsoft.Json;
 using ViperExceptions;
-using System.Linq;
 
 namespace AlgoWinW25
 {

@@ -1,15 +1,11 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Xml;
 using Newtonsoft.Json;
 using ViperExceptions;
 using DataIO.Logger;
-using DataIO.Viper.DriverBase;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoApi;
-using AlgoEvroliaBase;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
 using AlgoW25;

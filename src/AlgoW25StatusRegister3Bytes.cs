@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Xml.Serialization;
 
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;

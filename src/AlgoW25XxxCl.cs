@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
 using Newtonsoft.Json;
-using AlgoWinW25.W25R064Xx;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 

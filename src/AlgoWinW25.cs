@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;

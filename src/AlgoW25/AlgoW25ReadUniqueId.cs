@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
 using DataIO.Logger;
-using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoW25

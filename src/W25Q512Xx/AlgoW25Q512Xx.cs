@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Dynamic;
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using AlgoEvroliaBase.StdOperations;
 using DataIO.Viper.DriverInterface.Driver;

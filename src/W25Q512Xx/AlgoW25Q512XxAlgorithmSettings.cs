@@ -1,7 +1,3 @@
-using AlgoApi;
-using AlgoBase;
-using AlgoFoundation;
-
 namespace AlgoWinW25.W25Q512Xx
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using AlgoApi;
-using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;
 using ViperExceptions;
 using DataIO.Viper.DriverInterface.Driver;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using AlgoEvroliaBase.StdOperations;
 using DataIO.Logger;
 
 using AlgoApi;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AlgoWinW25.W25QxxRx;
 using AlgoApi;
 using AlgoEvroliaBase.StdOperations;
 using AlgoFoundation;

@@ -5,7 +5,6 @@ using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using System.Linq;
-using AlgoEvroliaBase;
 
 
 namespace AlgoEvroliaBase.StdOperations {
