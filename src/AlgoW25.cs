@@ -136,7 +136,7 @@ namespace AlgoWinW25
 
       IDictionary<string, string> flashOpRgnProperties = new Dictionary<string, string>();
       // 4194304 bytes is 4 MiB per sub-range.
-      flashOpRgnProperties.Add("MaxSubRangeSize", ("4194304"));
+      flashOpRgnProperties.Add("MaxSubRangeSize", "4194304");
       FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashOpRgnProperties,
                                            FpgaApiV04, Parameters, readSqspiCommandSet, sqspiCommandSet);
       MemoryRegions.Add(FlashCrc32);

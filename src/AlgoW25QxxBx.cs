@@ -45,7 +45,7 @@ namespace AlgoWinW25
             W25StatusRegisterDefault = new byte[2];
             // Per-byte mask for status registers 1 and 2. It is handed to the operations through
             // Parameters, and its length must match W25StatusRegisterDefault.
-            W25StatusRegisterMask = new byte[2] { 252, 122 };
+            W25StatusRegisterMask = new byte[2] { 0xFC, 0x7A };
             IoVoltage = VoltageLevel.V3_3;
             ChipId = new byte[3] { 0xef, 0x40, 0x18 };
             // Must stay after DeviceId, Version, AlgoTypeVersion and AlgoFlavor are assigned,

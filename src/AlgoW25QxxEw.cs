@@ -41,7 +41,7 @@ namespace AlgoWinW25
             W25CheckFactoryQeBit = false;
             SecurityRegisterEnabled = true;
             W25StatusRegisterDefault = new byte[2];
-            W25StatusRegisterMask = new byte[2] { 252, 122 };
+            W25StatusRegisterMask = new byte[2] { 0xFC, 0x7A };
             // Both I/O voltage and the chip id differ from the 128 Mbit variant; the id check
             // compares against ChipId.
             IoVoltage = VoltageLevel.V1_8;

@@ -5,13 +5,11 @@ namespace AlgoWinW25.W25Q512Xx
     /// </summary>
     public class AlgoW25Q512XxAlgorithmSettings : AlgoW25AlgorithmSettings
     {
-        public AlgoW25                  Ref;
         public byte[][] UniqueIds = { new byte[8], new byte[8], new byte[8], new byte[8] };
         public uint NumberOfDies;
 
         public AlgoW25Q512XxAlgorithmSettings(AlgoW25 classRef) : base(classRef)
         {
-            Ref = classRef;
         }
     }
 }

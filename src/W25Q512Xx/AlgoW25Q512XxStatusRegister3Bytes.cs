@@ -9,7 +9,7 @@ using DataIO.Viper.DriverInterface.Driver;
 namespace AlgoWinW25.W25Q512Xx
 {
     [Serializable]
-    public class AlgoW25Q512XxStatusRegister3Bytes : DataIO.Viper.DriverInterface.Driver.IRun, DataIO.Viper.DriverInterface.Driver.IOperation
+    public class AlgoW25Q512XxStatusRegister3Bytes : IRun, IOperation
     {
         private IAlgoApi _api;
         private AlgoW25Q512XxAlgorithmSettings _parms;
@@ -211,7 +211,7 @@ namespace AlgoWinW25.W25Q512Xx
             return apiResponse;
         }
 
-        public bool Validate(Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public bool Validate(Collection<DriverValidationError> errors)
         {
             bool hasError = false;
             // Status Register value should not contains not usable bits
@@ -252,7 +252,7 @@ namespace AlgoWinW25.W25Q512Xx
             return hasError;
         }
 
-        public virtual bool Test(Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public virtual bool Test(Collection<DriverValidationError> errors)
         {
             return false;
         }
