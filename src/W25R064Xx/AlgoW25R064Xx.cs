@@ -42,10 +42,10 @@ namespace AlgoWinW25.W25R064Xx
 		    // MiB that 3-byte addresses can reach. At 262144 pages of 256 bytes this part is 64
 		    // MiB, so it is true.
 		    Support4ByteAddressing = NumUserPages * PageSize >= 33554432;
+		    // Mask shows the bits that can be changed.
 		    // The 4-byte layout also allows bit 7 of SR1 to change, giving 0xFC instead of 0x7C.
 		    // This matches the SR1 footnote, where bit 7 is Status Register Protect 0 only in that
 		    // layout.
-		    // Mask shows the bits that can be changed.
 		    // In SR3 the 4-byte mask adds bit 1 (0x66 against 0x64), which sits at S17 (Power-Up
 		    // Address Mode) in the 4-byte footnote.
 		    W25StatusRegisterMask = new byte[] { (byte)(Support4ByteAddressing ? 0xfc : 0x7c), 0x7a, (byte)(Support4ByteAddressing ? 0x66 : 0x64) };
