@@ -38,9 +38,9 @@ namespace AlgoWinW25
       // check to see if any security register is already protected when programming it
       var otpDataFlags = _parms.Ref.OtpDataFlags;
 
-      var parms = new SQspiCommandParameters("Read Status Register 2", (byte)FsOpCodes.ReadStatusRegister2);
+      var readCommand = new SQspiCommandParameters("Read Status Register 2", (byte)FsOpCodes.ReadStatusRegister2);
       byte[] dataIn;
-      var response = _api.ReadDataFifo(parms, 0, 1, 1, out dataIn);
+      var response = _api.ReadDataFifo(readCommand, 0, 1, 1, out dataIn);
       if (response.Fail)
       {
         throw new ViperExceptions.ViperException(ErrorCodes.IoFailure,
